@@ -1,0 +1,10 @@
+using Signage.Core.Models;
+
+namespace Signage.Core.Contracts;
+
+/// <summary>
+/// Holds both readings from one moment, so later checks can compare wall time and elapsed time.
+/// </summary>
+public sealed record TrialCheckpoint(DateTimeOffset LastWallUtc, TimeSpan LastMonotonicElapsed);
+
+public sealed record TrialStateRecord(TrialState State, TrialCheckpoint Checkpoint);

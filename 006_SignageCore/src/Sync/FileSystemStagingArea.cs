@@ -1,0 +1,125 @@
+using System.Security.Cryptography;
+using System.Text;
+using Signage.Core.Contracts;
+using Signage.Core.Models;
+
+namespace Signage.Core.Sync;
+
+/// <summary>
+/// 本機檔案系統暫存區。
+/// 在 `rootPath` 下維護 `staging/` 子目錄存放暫存檔與升階中的 Canonical Asset，
+/// `assets/`（兄弟目錄）存放升階後的 Canonical Asset。
+/// 路徑必須為絕對路徑（呼叫端負責）。
+/// </summary>
+public sealed class FileSystemStagingArea : IStagingArea
+{
+    private const string TempSuffix = ".part";
+    private const string StagedSuffix = ".staged";
+
+    private readonly string _stagingDirectory;
+    private readonly string _assetDirectory;
+
+    /// <param name="rootPath">資料庫檔案所在目錄（絕對路徑）。</param>
+    public FileSystemStagingArea(string rootPath)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(rootPath);
+        _stagingDirectory = Path.Combine(rootPath, "staging");
+        _assetDirectory = Path.Combine(rootPath, "assets");
+        Directory.CreateDirectory(_stagingDirectory);
+        Directory.CreateDirectory(_assetDirectory);
+    }
+
+    /// <summary>暫存檔目錄（絕對路徑）。</summary>
+    public string StagingDirectory => _stagingDirectory;
+
+    /// <summary>Canonical Asset 目錄（絕對路徑）。</summary>
+    public string AssetDirectory => _assetDirectory;
+
+    public Task<IReadOnlyList<string>> ListOrphansAsync(CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        // 任何狀態下，Staging 目錄內的每個檔案都是待清理的孤兒。
+        return Task.FromResult<IReadOnlyList<string>>(Directory.GetFiles(_stagingDirectory));
+    }
+
+    public Task<int> RecoverOrphansAsync(CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        var removed = 0;
+        foreach (var file in Directory.GetFiles(_stagingDirectory))
+        {
+            File.Delete(file);
+            removed++;
+        }
+        return Task.FromResult(removed);
+    }
+
+    public Task<StagedFile> AllocateAsync(
+        CloudProviderKind source,
+        string providerId,
+        string revisionMarker,
+        CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        // Each part is sanitized and suffixed with a hash of its raw text, so distinct ids that
+        // sanitize alike still get distinct names. A source, id and revision triple always maps to
+        // the same pair of paths.
+        var baseName = $"{source}-{Sanitize(providerId)}-{Sanitize(revisionMarker)}";
+        var tempPath = Path.Combine(_stagingDirectory, baseName + TempSuffix);
+        var stagedPath = Path.Combine(_stagingDirectory, baseName + StagedSuffix);
+
+        // 重新分配前，先刪除可能殘留的暫存／升階變體檔。
+        File.Delete(tempPath);
+        File.Delete(stagedPath);
+
+        return Task.FromResult(new StagedFile(source, providerId, revisionMarker, tempPath, stagedPath));
+    }
+
+    public Task CompleteAsync(StagedFile staged, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        // The temp-to-staged rename is what marks a download complete, so a ".staged" file never
+        // holds a partial body.
+        File.Move(staged.TempPath, staged.StagedPath, overwrite: true);
+        return Task.CompletedTask;
+    }
+
+    public Task<long> GetStagedSizeAsync(StagedFile staged, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        // Reads the staged path, so this is only valid after CompleteAsync has run.
+        return Task.FromResult(new FileInfo(staged.StagedPath).Length);
+    }
+
+    public Task<string> PromoteAsync(StagedFile staged, string finalFileName, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        ArgumentException.ThrowIfNullOrWhiteSpace(finalFileName);
+        var finalPath = Path.Combine(_assetDirectory, finalFileName);
+        // Overwrite lets a newer revision replace an asset with the same final name; the staged
+        // file no longer exists afterwards.
+        File.Move(staged.StagedPath, finalPath, overwrite: true);
+        return Task.FromResult(finalPath);
+    }
+
+    public Task DiscardAsync(StagedFile staged, CancellationToken ct)
+    {
+        // Deletes both variants because the caller may discard before or after completion.
+        File.Delete(staged.TempPath);
+        File.Delete(staged.StagedPath);
+        return Task.CompletedTask;
+    }
+
+    // 將識別碼做檔名安全化：非字母數字（保留 '-' '.'）替換為 '_'，並以 SHA256 前 8 碼避免碰撞。
+    // 確保來自第三方的惡意識別碼（"../../evil"）不會逃脫 staging 目錄。
+    private static string Sanitize(string value)
+    {
+        // Only ASCII letters, digits, '-' and '.' survive, so path separators cannot reach the
+        // combined path.
+        var sb = new string(value.Select(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' ? c : '_').ToArray());
+        var hash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)))[..8];
+        // Truncation to 40 characters keeps names bounded, e.g. a 100-character id becomes 40
+        // characters plus "-" and 8 hex digits.
+        return (sb.Length <= 40 ? sb : sb[..40]) + "-" + hash;
+    }
+}
