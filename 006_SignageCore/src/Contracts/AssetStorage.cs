@@ -19,7 +19,7 @@ public sealed record AssetIdentity(CloudProviderKind Source, string ProviderId);
 /// </summary>
 public interface IPlaylistStore
 {
-    Task<PlaylistRevision> GetCurrentRevisionAsync(CancellationToken ct);
+    Task<PlaylistRevision?> GetCurrentRevisionAsync(CancellationToken ct);
     Task<IReadOnlyList<MediaAsset>> GetAssetsAsync(IEnumerable<Guid> assetIds, CancellationToken ct);
 
     /// <summary>

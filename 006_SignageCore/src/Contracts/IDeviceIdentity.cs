@@ -4,7 +4,7 @@ namespace Signage.Core.Contracts;
 
 public interface IDeviceIdentity
 {
-    Task<DeviceIdentitySnapshot> GetEnrollmentAsync(CancellationToken ct);
+    Task<DeviceIdentitySnapshot?> GetEnrollmentAsync(CancellationToken ct);
     Task<DeviceIdentitySnapshot> EnrollAsync(CancellationToken ct);
     Task<bool> VerifyAnchorsStillMatchAsync(CancellationToken ct);
     /// <summary>

@@ -10,5 +10,5 @@ public interface ILocationResolver
     /// <summary>
     /// Takes a single string, which may be either a ZIP code or a city name.
     /// </summary>
-    Task<ResolvedLocation> ResolveAsync(string zipOrCityInput, CancellationToken ct);
+    Task<ResolvedLocation?> ResolveAsync(string zipOrCityInput, CancellationToken ct);
 }

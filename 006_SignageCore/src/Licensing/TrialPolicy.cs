@@ -154,7 +154,7 @@ public sealed class TrialPolicy
         // Without a beacon store, revocation is not consulted and a verified license stays valid.
         if (_beaconState is not null
             && (await _beaconState.GetAsync(ct).ConfigureAwait(false))
-                .RevokedLicenseIds.Contains(license.Payload.LicenseId))
+                ?.RevokedLicenseIds.Contains(license.Payload.LicenseId) == true)
         {
             return false;
         }

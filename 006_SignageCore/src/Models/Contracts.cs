@@ -1,7 +1,5 @@
 namespace Signage.Core.Models;
 
-public enum LicenseType { Perpetual, Timebound }
-
 public sealed record ActivationRequestEnvelope(string ProductId, string SchemaVersion, Guid RequestId, string DevicePublicKeyBase64Url, string HashedFingerprint, int IdentityAlgorithmVersion, Guid? TrialTokenId, string DeviceSignatureBase64Url);
 
 /// <summary>

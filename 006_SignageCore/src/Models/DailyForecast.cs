@@ -6,8 +6,8 @@ namespace Signage.Core.Models;
 /// </summary>
 public sealed record DailyForecast(
     DateOnly Date,
-    string ConditionText,
-    string ConditionIconKey,
+    string? ConditionText,
+    string? ConditionIconKey,
     double? HighTemp,
     double? LowTemp,
     string? WindSummary = null,

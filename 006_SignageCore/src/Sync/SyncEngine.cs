@@ -346,7 +346,7 @@ public sealed class SyncEngine
         // A failed folder makes the outcome Failed even when every downloaded item succeeded; item
         // failures alone give PartialFailure.
         var outcomeKind = failedFolders > 0
-            ? SyncRunOutcome.Failed
+            ? SyncRunOutcome.AuthoritativeListingFailed
             : failedItems > 0 ? SyncRunOutcome.PartialFailure : SyncRunOutcome.Success;
 
         var messages = new List<string>();
