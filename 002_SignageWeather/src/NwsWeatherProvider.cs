@@ -128,7 +128,7 @@ public sealed class NwsWeatherProvider : IWeatherProvider
         // An empty period list yields no snapshot rather than one with zero days.
         if (periods.Count == 0) return null;
 
-        ForecastDay[] days = NwsForecastFolding.Fold(periods, unit, 7);
+        IReadOnlyList<DailyForecast> days = NwsForecastFolding.Fold(periods, unit, 7);
         WeatherSnapshot snapshot = new(
             location,
             unit,

@@ -155,7 +155,7 @@ public sealed class UsZipCityLocationResolver : ILocationCandidateResolver
             DisplayName: row.City + ", " + row.State.ToUpperInvariant(),
             Latitude: row.Latitude,
             Longitude: row.Longitude,
-            Source: _attribution,
+            DatasetAttribution: _attribution,
             WasAmbiguous: wasAmbiguous);
 
     /// <summary>

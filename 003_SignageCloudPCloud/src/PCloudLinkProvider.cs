@@ -72,8 +72,8 @@ public sealed class PCloudLinkProvider : ICloudFolderProvider, IDisposable
         if (locator is null)
             return Task.FromResult<CloudFolderRef?>(null);
         // The share code becomes StableFolderId. LocatorFor later compares it with a fresh parse
-        // of RawUrl.
-        return Task.FromResult<CloudFolderRef?>(new CloudFolderRef(CloudProviderKind.PCloud, rawUrl, locator.Code, null, FolderAccessDescription.LinkShared, "pCloud folder"));
+        // of ResolvedUri.
+        return Task.FromResult<CloudFolderRef?>(new CloudFolderRef(CloudProviderKind.PCloud, rawUrl, locator.Code, null, FolderAccessDescription.AnyoneWithLink, "pCloud folder"));
     }
 
 
@@ -96,7 +96,7 @@ public sealed class PCloudLinkProvider : ICloudFolderProvider, IDisposable
             // kept for downloads.
             _lastGoodRegion = listing.WorkingRegion;
             LastFailureMessage = null;
-            return new CloudFolderSnapshot(folder, listing.Items, ListingComplete: true, DateTimeOffset.UtcNow);
+            return new CloudFolderSnapshot(folder, listing.Items, IsComplete: true, DateTimeOffset.UtcNow);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception ex) when (ex is PCloudTransportException or HttpRequestException or IOException or OperationCanceledException)
@@ -121,7 +121,7 @@ public sealed class PCloudLinkProvider : ICloudFolderProvider, IDisposable
     /// <summary>Re-derive the locator from the stored link so region and code match what the user pasted.</summary>
     private static PCloudLinkLocator LocatorFor(CloudFolderRef folder)
     {
-        var reparsed = PCloudUrlParser.TryParse(folder.RawUrl);
+        var reparsed = PCloudUrlParser.TryParse(folder.ResolvedUri);
         // If the stored URL no longer parses, or yields a different code, the stored id wins and
         // the region falls back to UnitedStates.
         if (reparsed is null || !string.Equals(reparsed.Code, folder.StableFolderId, StringComparison.Ordinal))
@@ -133,8 +133,8 @@ public sealed class PCloudLinkProvider : ICloudFolderProvider, IDisposable
     {
         LastFailureMessage = message;
         _diagnostics?.Invoke(message);
-        // ListingComplete false with no items lets callers tell a failed read from a folder that
+        // IsComplete false with no items lets callers tell a failed read from a folder that
         // is really empty.
-        return new CloudFolderSnapshot(folder, Array.Empty<RemoteMediaItem>(), ListingComplete: false, DateTimeOffset.UtcNow);
+        return new CloudFolderSnapshot(folder, Array.Empty<RemoteMediaItem>(), IsComplete: false, DateTimeOffset.UtcNow);
     }
 }
