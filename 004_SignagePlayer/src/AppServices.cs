@@ -46,7 +46,7 @@ public sealed class AppServices : IAsyncDisposable
             // The diagnostic lambda tags every message with the provider key before it reaches the
             // app log.
             var provider = new GoogleDriveLinkProvider(
-                http, diagnostic: message => log("gdrive", message));
+                http, diagnostics: message => log("gdrive", message));
             // The failure accessor reads the provider's current LastFailureMessage at call time,
             // not a snapshot taken at registration.
             return new CloudProviderRegistration(provider, () => provider.LastFailureMessage);
@@ -54,7 +54,7 @@ public sealed class AppServices : IAsyncDisposable
         (http, log) =>
         {
             var provider = new PCloudLinkProvider(
-                http, diagnostic: message => log("pcloud", message));
+                http, diagnostics: message => log("pcloud", message));
             return new CloudProviderRegistration(provider, () => provider.LastFailureMessage);
         },
     ];
@@ -187,7 +187,7 @@ public sealed class AppServices : IAsyncDisposable
 
         // Step 1 of the runtime sequence (spec 9.1): startup failures append to the local log
         // rather than a console sink (spec 9.5).
-        var log = new RotatingFileLogger(Path.Combine(paths.LogRoot, "player.log"), clock: () => clock.UtcNow);
+        var log = new RotatingFileLogger(Path.Combine(paths.LogRoot, "player.log"), now: () => clock.UtcNow);
         // Collects everything BuildAsync opens, so the catch below can release it when composition
         // throws partway.
         var disposables = new List<IDisposable>();

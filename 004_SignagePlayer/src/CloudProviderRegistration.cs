@@ -19,4 +19,4 @@ namespace Signage.Player;
 /// </summary>
 public sealed record CloudProviderRegistration(
     ICloudFolderProvider Provider,
-    Func<string> LastFailureMessage);
+    Func<string?> LastFailureMessage);

@@ -141,7 +141,7 @@ public sealed class MaintenanceAccess
         DateTimeOffset now = _clock.UtcNow;
 
         if (lockout.LockedUntilUtc is { } lockedUntil && now < lockedUntil)
-            return new PinVerifyResult(Ok: false, LockedOut: true, lockedUntil - now, 0);
+            return new PinVerifyResult(Success: false, LockedOut: true, lockedUntil - now, 0);
 
         PlayerSettings settings = await _settings.LoadAsync(ct).ConfigureAwait(false);
         // Without a stored hash any input opens the area; the attempt ladder is also reset.
@@ -149,13 +149,13 @@ public sealed class MaintenanceAccess
         {
             // Nothing set, so nothing to verify against: clear any stale counter, report success.
             await ResetLockoutAsync(ct).ConfigureAwait(false);
-            return new PinVerifyResult(Ok: true, LockedOut: false, TimeSpan.Zero, RemainingAttempts: MaxAttemptsBeforeLockout);
+            return new PinVerifyResult(Success: true, LockedOut: false, TimeSpan.Zero, AttemptsRemaining: MaxAttemptsBeforeLockout);
         }
 
         if (MatchesPin(settings.Pin, pin))
         {
             await ResetLockoutAsync(ct).ConfigureAwait(false);
-            return new PinVerifyResult(Ok: true, LockedOut: false, TimeSpan.Zero, RemainingAttempts: MaxAttemptsBeforeLockout);
+            return new PinVerifyResult(Success: true, LockedOut: false, TimeSpan.Zero, AttemptsRemaining: MaxAttemptsBeforeLockout);
         }
 
         // The failure count comes from the same snapshot read above, so two overlapping calls can
@@ -171,7 +171,7 @@ public sealed class MaintenanceAccess
                 [KeyLockedUntil] = null,
                 [KeyNextLockout] = lockout.NextLockout.TotalSeconds.ToString("0", CultureInfo.InvariantCulture),
             }, ct).ConfigureAwait(false);
-            return new PinVerifyResult(Ok: false, LockedOut: false, TimeSpan.Zero, RemainingAttempts: MaxAttemptsBeforeLockout - failed);
+            return new PinVerifyResult(Success: false, LockedOut: false, TimeSpan.Zero, AttemptsRemaining: MaxAttemptsBeforeLockout - failed);
         }
 
         // The fifth wrong code: lock out now; the next lockout is twice as long (capped).
@@ -186,7 +186,7 @@ public sealed class MaintenanceAccess
             [KeyNextLockout] = subsequent.TotalSeconds.ToString("0", CultureInfo.InvariantCulture),
         }, ct).ConfigureAwait(false);
         // The reported time left is the full lockout just applied, since it began at now.
-        return new PinVerifyResult(Ok: false, LockedOut: true, applied, RemainingAttempts: 0);
+        return new PinVerifyResult(Success: false, LockedOut: true, applied, AttemptsRemaining: 0);
     }
 
     /// <summary>The recovery path. If a file named RecoveryFileName sits in the app data folder, the code

@@ -44,9 +44,9 @@ public static class MaintenanceCopy
         {
             // Each case needs ThroughUtc; a status without a date falls through to the empty
             // string.
-            case MaintenanceStatus.Covered when state.ThroughUtc is { } through:
+            case MaintenanceStatus.Active when state.ThroughUtc is { } through:
                 return $"Maintenance and updates through {FormatDate(through)}";
-            case MaintenanceStatus.InRenewalWindow when state.ThroughUtc is { } through:
+            case MaintenanceStatus.EndingSoon when state.ThroughUtc is { } through:
                 // Singular only for exactly 1; any other count, 0 included, reads "N days".
                 string days = state.DaysRemaining == 1 ? "1 day" : state.DaysRemaining.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " days";
                 return $"Maintenance ends in {days} ({FormatDate(through)}): buy another year at {DisplayUrl(buyUrl)}";

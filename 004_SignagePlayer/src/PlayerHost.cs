@@ -1,11 +1,8 @@
 namespace Signage.Player;
 
-using Signage.Cloud.Local;
 using Signage.Core.Contracts;
 using Signage.Core.Licensing;
-using Signage.Core.Maintenance;
 using Signage.Core.Models;
-using Signage.Core.Settings;
 using Signage.Core.Sync;
 using Signage.Weather;
 
@@ -90,7 +87,7 @@ public sealed class PlayerHost : IAsyncDisposable
             token => _services.BuildSourceConfigAsync(Settings, token),
             device.DevicePublicKeyThumbprint,
             delay: _delay,
-            failureSummary: _services.CollectProviderFailureMessage);
+            failureMessageProvider: _services.CollectProviderFailureMessage);
         sync.SyncCompleted += OnSyncCompleted;
         Sync = sync;
 
@@ -160,7 +157,7 @@ public sealed class PlayerHost : IAsyncDisposable
         // A server trial is started only when there is no licence or it has no server start time.
         if (license?.State.ServerStartUtc is null)
         {
-            await _services.Trial.StartTrialAsync(Guid.NewGuid(), startedUtc, simpleLicensing: false, ct)
+            await _services.Trial.StartTrialAsync(Guid.NewGuid(), startedUtc, provisionedOnline: false, ct)
                 .ConfigureAwait(false);
         }
 

@@ -1,11 +1,11 @@
 namespace Signage.Player;
 
-public sealed class SettingsValidationException(IReadOnlyList<IReadOnlyList<string>> errors)
-    : InvalidOperationException("Player settings are invalid: " + string.Join(" | ", errors.SelectMany(error => error)))
+public sealed class SettingsValidationException(IReadOnlyList<string> errors)
+    : InvalidOperationException("Player settings are invalid: " + string.Join(" | ", errors))
 {
     /// <summary>
-    /// Each inner list is copied into an array, so later changes to the caller's lists do not alter
+    /// The messages are copied into an array, so later changes to the caller's list do not alter
     /// Errors.
     /// </summary>
-    public IReadOnlyList<IReadOnlyList<string>> Errors { get; } = errors.Select(error => error.ToArray()).ToArray();
+    public IReadOnlyList<string> Errors { get; } = errors.ToArray();
 }

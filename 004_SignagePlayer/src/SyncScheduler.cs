@@ -169,9 +169,9 @@ public sealed class SyncScheduler : IAsyncDisposable
         }
 
         LastResult = run;
-        // Only skipped runs that flag a folder count toward the threshold. Any other outcome
+        // Only runs whose listing failed and that flag a folder count toward the threshold. Any other outcome
         // resets the streak to zero.
-        if (run.Outcome == SyncRunOutcome.Skipped && run.AnyFolderRequiresSharingFix)
+        if (run.Outcome == SyncRunOutcome.AuthoritativeListingFailed && run.AnyFolderRequiresSharingFix)
         {
             _consecutiveSharingFixSignals++;
         }

@@ -180,6 +180,10 @@ public partial class App : Application
 
             var settings = await _services.Settings.LoadAsync(_lifetime.Token).ConfigureAwait(true);
 
+            // As at EnsureTermsAccepted: the setup dialog closes before the player window exists,
+            // so the explicit mode is kept until the player is shown.
+            var savedMode = ShutdownMode;
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
             // The switch matches case-insensitively, and setup also runs whenever first setup has
             // not been completed.
             if (args.Any(a => string.Equals(a, SetupSwitch, StringComparison.OrdinalIgnoreCase))
@@ -196,6 +200,7 @@ public partial class App : Application
             }
 
             await ShowPlayerAsync().ConfigureAwait(true);
+            ShutdownMode = savedMode;
         }
         catch (Exception ex)
         {
@@ -332,20 +337,4 @@ public partial class App : Application
             _services?.Log.Write("crash", $"relaunch failed: {ex.Message}");
         }
     }
-}
-
-/// <summary>
-/// Maps a cloud provider to its user-facing display name. Kept here rather than
-/// on the enum so the Core enum carries no presentation concerns.
-/// </summary>
-public static class CloudProviderDisplay
-{
-    /// <summary>The short name of a connected source.</summary>
-    public static string For(Signage.Core.Models.CloudProviderKind kind) => kind switch
-    {
-        Signage.Core.Models.CloudProviderKind.Google => "Google Drive",
-        Signage.Core.Models.CloudProviderKind.PCloud => "pCloud",
-        Signage.Core.Models.CloudProviderKind.LocalFolder => "Folder on this PC",
-        _ => "Cloud folder",
-    };
 }

@@ -9,7 +9,7 @@ public sealed record RegistryValueChange(
     string SubKey,
     string ValueName,
     string? Value,
-    RegistryValueType ValueType)
+    RegistryValueType ValueType = RegistryValueType.String)
 {
     /// <summary>
     /// Stands for the dedicated account's SID where it appears in

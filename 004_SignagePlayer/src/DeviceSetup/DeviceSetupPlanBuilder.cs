@@ -12,16 +12,16 @@ public static class DeviceSetupPlanBuilder
     {
         ArgumentNullException.ThrowIfNull(plan);
 
-        // Ordinary mode changes no registry, power or kiosk settings; only a start-up task is
+        // None mode changes no registry, power or kiosk settings; only a start-up task is
         // created, and it is not bound to an account.
-        if (plan.Mode == DedicatedDeviceMode.Ordinary)
+        if (plan.Mode == DedicatedDeviceMode.None)
             return new DeviceApplyPlan(
                 plan,
                 System.Array.Empty<RegistryValueChange>(),
                 System.Array.Empty<PowerCommand>(),
                 System.Array.Empty<PowerSetting>(),
                 AssignedAccessXml: null,
-                Task: ScheduledTaskArguments.BuildCreate(plan.TaskName, plan.ExecutablePath));
+                ScheduledTaskCreateArguments: ScheduledTaskArguments.BuildCreate(plan.TaskName, plan.ExecutablePath));
 
         // A null account becomes empty and surrounding spaces are dropped, so the registry, kiosk
         // XML and task all receive the same trimmed name.
@@ -40,7 +40,7 @@ public static class DeviceSetupPlanBuilder
             AssignedAccessXml: plan.Mode == DedicatedDeviceMode.Kiosk
                 ? AssignedAccessXml.Build(account, plan.ExecutablePath)
                 : null,
-            Task: ScheduledTaskArguments.BuildCreateForUser(plan.TaskName, plan.ExecutablePath, account));
+            ScheduledTaskCreateArguments: ScheduledTaskArguments.BuildCreateForUser(plan.TaskName, plan.ExecutablePath, account));
     }
 
     public static DeviceRevertPlan BuildRevert(DeviceSetupState state, bool deleteAccountConfirmed)
@@ -55,9 +55,9 @@ public static class DeviceSetupPlanBuilder
         return new DeviceRevertPlan(
             new SnapshotList<RegistryValueChange>(registry),
             PowerCommandPlan.Revert(state.PreviousPowerValues),
-            ClearSecretHint: state.AutoLogonSecretStored,
-            RemoveAccessPolicy: state.AssignedAccessApplied,
-            Task: ScheduledTaskArguments.BuildDelete(state.TaskName),
+            ClearAutoLogonSecret: state.AutoLogonSecretStored,
+            RemoveAssignedAccess: state.AssignedAccessApplied,
+            ScheduledTaskDeleteArguments: ScheduledTaskArguments.BuildDelete(state.TaskName),
             DeleteAccountName: state.AccountCreatedByUs && deleteAccountConfirmed
                 ? state.AccountName
                 : null);
