@@ -155,7 +155,7 @@ public partial class MaintenanceWindow : Window
         // The duration is shown as whole seconds. On save it is parsed back with the same culture,
         // so 7.9 s shows as 7 and is saved as 7.
         DurationBox.Text = ((int)settings.SlideDuration.TotalSeconds).ToString("0", CultureInfo.CurrentCulture);
-        ScalingBox.SelectedIndex = settings.Scaling == ImageScaling.CropFill ? 1 : 0;
+        ScalingBox.SelectedIndex = settings.Scaling == ImageScaling.Fill ? 1 : 0;
         WeatherEnabledBox.IsChecked = settings.WeatherEnabled;
         ZipBox.Text = settings.WeatherZip ?? string.Empty;
 
@@ -279,7 +279,7 @@ public partial class MaintenanceWindow : Window
             {
                 FolderUrls = folders,
                 SlideDuration = TimeSpan.FromSeconds(seconds),
-                Scaling = ScalingBox.SelectedIndex == 1 ? ImageScaling.CropFill : ImageScaling.FitWidth,
+                Scaling = ScalingBox.SelectedIndex == 1 ? ImageScaling.Fill : ImageScaling.Fit,
                 SelectedMonitorId = monitorId,
                 WeatherEnabled = WeatherEnabledBox.IsChecked == true,
                 WeatherZip = string.IsNullOrWhiteSpace(ZipBox.Text) ? null : ZipBox.Text.Trim(),

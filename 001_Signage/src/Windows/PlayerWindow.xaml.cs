@@ -361,8 +361,8 @@ public partial class PlayerWindow : Window
     /// </summary>
     private void ApplyScaling(ImageScaling scaling)
     {
-        // Only Fit maps to UniformToFill. Every other scaling value maps to Uniform.
-        var stretch = scaling == ImageScaling.Fit ? Stretch.UniformToFill : Stretch.Uniform;
+        // Fill covers the screen and crops the overflow (UniformToFill); Fit shows the whole picture.
+        var stretch = scaling == ImageScaling.Fill ? Stretch.UniformToFill : Stretch.Uniform;
         ImageA.Stretch = stretch;
         ImageB.Stretch = stretch;
     }

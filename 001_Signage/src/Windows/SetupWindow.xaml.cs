@@ -65,7 +65,7 @@ public partial class SetupWindow : Window
         FolderOneBox.Text = _settings.FolderUrls.Count > 0 ? _settings.FolderUrls[0] : string.Empty;
         FolderTwoBox.Text = _settings.FolderUrls.Count > 1 ? _settings.FolderUrls[1] : string.Empty;
         DurationBox.Text = ((int)_settings.SlideDuration.TotalSeconds).ToString("0", CultureInfo.CurrentCulture);
-        ScalingBox.SelectedIndex = _settings.Scaling == ImageScaling.Stretch ? 1 : 0;
+        ScalingBox.SelectedIndex = _settings.Scaling == ImageScaling.Fill ? 1 : 0;
         TransitionBox.SelectedIndex = _settings.Transition == SlideTransition.Fade ? 1 : 0;
         WeatherEnabledBox.IsChecked = _settings.WeatherEnabled;
         ZipBox.Text = _settings.WeatherZip ?? string.Empty;
@@ -107,12 +107,12 @@ public partial class SetupWindow : Window
     }
 
     /// <summary>
-    /// Any dedicated mode other than Windowed turns start-at-logon on. Going back to Windowed
+    /// Any dedicated mode other than None turns start-at-logon on. Going back to None
     /// leaves the box as the user last set it.
     /// </summary>
     private void OnDedicatedModeChanged(object sender, DedicatedDeviceMode mode)
     {
-        if (mode != DedicatedDeviceMode.Windowed)
+        if (mode != DedicatedDeviceMode.None)
         {
             StartAtLogonBox.IsChecked = true;
         }
@@ -317,7 +317,7 @@ public partial class SetupWindow : Window
         {
             FolderUrls = urls,
             SlideDuration = TimeSpan.FromSeconds(seconds),
-            Scaling = ScalingBox.SelectedIndex == 1 ? ImageScaling.Stretch : ImageScaling.Fit,
+            Scaling = ScalingBox.SelectedIndex == 1 ? ImageScaling.Fill : ImageScaling.Fit,
             Transition = TransitionBox.SelectedIndex == 1 ? SlideTransition.Fade : SlideTransition.Cut,
             SelectedMonitorId = monitor,
             WeatherEnabled = WeatherEnabledBox.IsChecked == true,

@@ -108,13 +108,13 @@ public partial class DeviceHelperWindow : Window
         // Any mode not listed gets the start-at-sign-in wording.
         return plan.Mode switch
         {
-            DedicatedDeviceMode.RestrictedShell =>
+            DedicatedDeviceMode.Kiosk =>
                 $"Windows will sign \"{account}\" in by itself after every restart and "
                 + "give it Adaptive Solo and nothing else through Assigned Access: no "
                 + "desktop, no Start menu, no taskbar. Sleep, the display timeout and "
                 + "the lock screen are turned off on mains power, and the player is set "
                 + "to start for that account.",
-            DedicatedDeviceMode.KioskShell =>
+            DedicatedDeviceMode.AutoSignIn =>
                 $"Windows will sign \"{account}\" in by itself after every restart and "
                 + "open Adaptive Solo full screen. Sleep, the display timeout and the "
                 + "lock screen are turned off on mains power.",

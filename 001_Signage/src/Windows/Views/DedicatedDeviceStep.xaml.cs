@@ -33,7 +33,7 @@ public partial class DedicatedDeviceStep : UserControl
 
     /// <summary>What the installer has chosen.</summary>
     public DedicatedDeviceMode SelectedMode =>
-        ModeKioskRadio.IsChecked == true ? DedicatedDeviceMode.KioskReboot :
+        ModeKioskRadio.IsChecked == true ? DedicatedDeviceMode.Kiosk :
         ModeAutoSignInRadio.IsChecked == true ? DedicatedDeviceMode.AutoSignIn :
         DedicatedDeviceMode.None;
 

@@ -9,7 +9,7 @@ namespace Signage.Windows.Views;
 /// </summary>
 public sealed record WeatherGlyphSpec(
     string BodyKey,
-    string AccentKey,
+    string? AccentKey,
     bool BodyFilled,
     bool AccentFilled,
     string BodyBrushKey = "WeatherGlyphBrush",

@@ -100,6 +100,53 @@ public partial class WeatherSlideView
     }
 
     /// <summary>
+    /// One forecast row: texts from <paramref name="day"/> (temperatures already in
+    /// <paramref name="unit"/>, which the card foot names), the glyph geometry and brushes
+    /// resolved from <paramref name="host"/>'s resources. A missing temperature reads
+    /// <see cref="Unavailable"/>; a day with neither condition nor temperatures reads
+    /// <see cref="NoForecast"/>.
+    /// </summary>
+    public static WeatherDayLine ToLine(DailyForecast day, TemperatureUnit unit, DateOnly today, FrameworkElement host)
+    {
+        ArgumentNullException.ThrowIfNull(day);
+        ArgumentNullException.ThrowIfNull(host);
+
+        var hasForecast = !string.IsNullOrWhiteSpace(day.ConditionText) || day.HighTemp is not null || day.LowTemp is not null;
+        var isToday = day.Date == today;
+        var glyph = WeatherGlyph.Resolve(day.ConditionIconKey ?? string.Empty);
+        var bodyBrush = FindBrush(host, glyph.BodyBrushKey);
+        var accentBrush = FindBrush(host, glyph.AccentBrushKey);
+        var caption = BuildCaption(day);
+
+        return new WeatherDayLine(
+            DayName: isToday ? "Today" : day.Date.ToString("ddd", CultureInfo.CurrentCulture),
+            DateText: day.Date.ToString("MMM d", CultureInfo.CurrentCulture),
+            Condition: hasForecast && !string.IsNullOrWhiteSpace(day.ConditionText) ? day.ConditionText : NoForecast,
+            High: FormatTemperature(day.HighTemp),
+            Low: FormatTemperature(day.LowTemp),
+            HasHigh: day.HighTemp is not null,
+            HasForecast: hasForecast,
+            IsToday: isToday,
+            GlyphBody: FindGeometry(host, glyph.BodyKey),
+            GlyphAccent: FindGeometry(host, glyph.AccentKey),
+            // An outline part is stroked only; a filled part is filled and stroked in one brush.
+            GlyphBodyFill: glyph.BodyFilled ? bodyBrush : null,
+            GlyphBodyStroke: bodyBrush,
+            GlyphAccentFill: glyph.AccentFilled ? accentBrush : null,
+            GlyphAccentStroke: accentBrush,
+            GlyphStrokeThickness: glyph.BodyFilled ? 1d : 3d,
+            Caption: caption,
+            HasCaption: caption.Length > 0,
+            HasLow: day.LowTemp is not null,
+            GlyphGlowOpacity: glyph.GlowOpacity);
+    }
+
+    private static string FormatTemperature(double? value) =>
+        value is double degrees
+            ? Math.Round(degrees, MidpointRounding.AwayFromZero).ToString("0", CultureInfo.CurrentCulture) + "°"
+            : Unavailable;
+
+    /// <summary>
     /// Secondary caption from the day's detail, wind then precipitation:
     /// "7-15 mph ENE · 50% rain". Returns empty when neither value is carried.
     /// </summary>
@@ -180,3 +227,9 @@ public sealed record WeatherDayLine(
     bool HasCaption = false,
     bool HasLow = true,
     double GlyphGlowOpacity = 0d);
+
+/// <summary>
+/// The read-only row list both day layouts bind to; it implements the non-generic
+/// <see cref="System.Collections.IList"/> that WPF's item controls index directly.
+/// </summary>
+public sealed class ReadOnlyLineList<T>(IList<T> lines) : System.Collections.ObjectModel.ReadOnlyCollection<T>(lines);
