@@ -411,9 +411,9 @@ public partial class PlayerWindow : Window
     /// <summary>Applies the scaling setting to both layer images.</summary>
     private void ApplyScaling(ImageScaling scaling)
     {
-        // The Stretch setting fills the screen and crops the overflow (UniformToFill); any other
+        // The Fill setting fills the screen and crops the overflow (UniformToFill); any other
         // value fits the whole picture inside it (Uniform).
-        Stretch stretch = scaling == ImageScaling.Stretch ? Stretch.UniformToFill : Stretch.Uniform;
+        Stretch stretch = scaling == ImageScaling.Fill ? Stretch.UniformToFill : Stretch.Uniform;
         _imageA.Stretch = stretch;
         _imageB.Stretch = stretch;
     }

@@ -1,13 +1,19 @@
+using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Net.Http;
+using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
+using Signage.Core;
 using Signage.Core.Identity;
 using Signage.Linux.Identity;
 using Signage.Linux.Kiosk;
 using Signage.Linux.Media;
 using Signage.Player;
+using Signage.Weather;
 
 namespace Signage.Linux;
 
@@ -85,7 +91,7 @@ public static class Program
                     // Terms, setup and player windows are chained in that order, each created only
                     // when the previous one finishes, so no later window exists until it is
                     // needed.
-                    var needsTerms = termsStore.Decide("2026-10-13") == TermsDecision.ShowDialog;
+                    var needsTerms = termsStore.Decide("2026-10-13") == TermsDecision.MustShow;
                     App.MainWindowFactory = () => needsTerms
                         ? CreateTermsWindow(termsStore, capturedServices, () => needsSetup
                             ? CreateSetupWindow(capturedServices, capturedHost, capturedKiosk, settings)
@@ -121,7 +127,7 @@ public static class Program
     /// First-run terms of use, shown before setup or playback. Declining shuts the app down without
     /// changing anything persistent; accepting records the acknowledged terms version.
     /// </summary>
-    static Window CreateTermsWindow(
+    internal static Window CreateTermsWindow(
         TermsAcceptanceStore store,
         AppServices services,
         Func<Window> createNext)
@@ -293,7 +299,7 @@ public static class Program
         var identity = new SoftwareDeviceIdentity(paths.DeviceKeyPath, new LinuxIdentityComponentSource(), clock);
         // ConfigureAwait(false) matters because Main blocks on this task with GetResult before any
         // UI thread exists.
-        var services = await AppServices.CreateAsync(paths, clock, identity, new AvaloniaMediaValidator(), providerHttpClientFactory: AppServices.CreateProviderHttpClient).ConfigureAwait(false);
+        var services = await AppServices.CreateAsync(paths, clock, identity, new AvaloniaMediaValidator(), http: AppServices.CreateProviderHttpClient).ConfigureAwait(false);
 
         var host = new PlayerHost(services);
         var kiosk = new LinuxKioskController(services.Log);
@@ -305,7 +311,7 @@ public static class Program
             $"assignedAccess={capabilities.AssignedAccessEligible} edition={capabilities.WindowsEditionName}");
         await ScreenLockRegressionWatchdog.CheckAsync(services.Log).ConfigureAwait(false);
 
-        var settings = await services.Settings.LoadAsync().ConfigureAwait(false);
+        var settings = await services.Settings.LoadAsync(CancellationToken.None).ConfigureAwait(false);
 
         return (services, host, kiosk, settings);
     }
@@ -328,4 +334,85 @@ public static class Program
         AppBuilder.Configure<App>()
             .UsePlatformDetect()
             .LogToTrace();
+}
+
+public sealed class TermsWindow : Window
+{
+    private readonly TextBlock _error;
+    private bool _answered;
+    public event EventHandler<bool>? Answered;
+
+    public TermsWindow()
+    {
+        Title = "Adaptive Solo terms of use";
+        Width = 640;
+        MinWidth = 420;
+        SizeToContent = SizeToContent.Height;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+
+        var agree = new Button { Classes = { "PrimaryButton" }, Content = "I agree", MinWidth = 120 };
+        var decline = new Button { Classes = { "SoloButton" }, Content = "Decline", MinWidth = 120 };
+        var termsLink = LinkButton("Read the Terms of Service", "https://vendor.example/terms");
+        var privacyLink = LinkButton("Read the Privacy Policy", "https://vendor.example/privacy");
+        _error = new TextBlock { Classes = { "BodyText" }, TextWrapping = Avalonia.Media.TextWrapping.Wrap, IsVisible = false };
+        var content = new StackPanel
+        {
+            Margin = new Avalonia.Thickness(36, 28, 36, 24),
+            Children =
+            {
+                new TextBlock { Classes={"SectionHeading"}, Text="Adaptive Solo" },
+                new TextBlock { Classes={"DisplayHeading"}, Text="Terms of use", FontSize=30, Margin=new Avalonia.Thickness(0,8,0,16) },
+                new TextBlock { Classes={"BodyText"}, Text="Before Adaptive Solo starts, please read our Terms of Service and Privacy Policy. Choosing I agree means you accept both. You're responsible for the pictures you show on this screen.", TextWrapping=Avalonia.Media.TextWrapping.Wrap }
+                ,termsLink
+                ,new TextBlock { Classes={"BodyText"}, Text="https://vendor.example/terms" }
+                ,privacyLink
+                ,new TextBlock { Classes={"BodyText"}, Text="https://vendor.example/privacy" }
+                ,new TextBlock { Classes={"BodyText"}, Text="If you choose Decline, Adaptive Solo closes and nothing is set up. You can open it again any time.", TextWrapping=Avalonia.Media.TextWrapping.Wrap, Margin=new Avalonia.Thickness(0,18,0,0) },_error,
+                new WrapPanel { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, Margin=new Avalonia.Thickness(0,22,0,0), Children={decline,agree} }
+            }
+        };
+        Content = new ScrollViewer { Content = content };
+        agree.Click += (_, _) => Answer(true);
+        decline.Click += (_, _) => Answer(false);
+        KeyDown += (_, e) => { if (e.Key == Key.Escape) Answer(false); };
+        // Closing by the title bar or window manager counts as decline; after a button press the
+        // guard makes this a no-op.
+        Closed += (_, _) => Answer(false);
+        Opened += (_, _) => termsLink.Focus();
+    }
+    private void Answer(bool agreed)
+    {
+        // Close() raises Closed, whose handler calls Answer(false) again; this guard keeps that
+        // second call from reporting a decline after an agree, so Answered fires at most once.
+        if (_answered) return;
+        // Set before invoking and closing so that re-entry through Closed or a handler that closes
+        // the window returns at once.
+        _answered = true;
+        Answered?.Invoke(this, agreed);
+        Close();
+    }
+    private Button LinkButton(string label, string url)
+    {
+        var button = new Button { Classes = { "SoloButton" }, Content = label, Margin = new Avalonia.Thickness(0, 16, 0, 4) };
+        button.Click += (_, _) =>
+        {
+            try
+            {
+                // xdg-open is run directly with the address as a separate argument, so no shell
+                // parses the address.
+                var info = new System.Diagnostics.ProcessStartInfo("xdg-open") { UseShellExecute = false };
+                info.ArgumentList.Add(url);
+                // Only the launcher's process handle is released; the browser is not awaited.
+                System.Diagnostics.Process.Start(info)?.Dispose();
+            }
+            catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
+            {
+                // The addresses are also shown as plain text, so the owner can still read them
+                // when no browser opens.
+                _error.Text = "Couldn't open a web browser on this screen. The address is shown below the button.";
+                _error.IsVisible = true;
+            }
+        };
+        return button;
+    }
 }

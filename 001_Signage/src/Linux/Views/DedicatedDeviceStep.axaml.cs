@@ -14,7 +14,7 @@ public partial class DedicatedDeviceStep : UserControl
     /// Fixed name, repeated in the account card text of the view. Changing it here alone would
     /// leave that text describing a different account.
     /// </summary>
-    public const string KioskUsername = "valdetra-kiosk";
+    public const string KioskUsername = "adaptivesolo-kiosk";
     private const string KioskSessionCommand = "/opt/valdetra/kiosk-session.sh";
 
     private readonly CancellationTokenSource _cts = new();
@@ -49,7 +49,7 @@ public partial class DedicatedDeviceStep : UserControl
     /// state, counts as None.
     /// </summary>
     public DedicatedDeviceMode SelectedMode =>
-        _modeAutoSignInRadio?.IsChecked == true ? DedicatedDeviceMode.AutoSignInOnBoot : DedicatedDeviceMode.None;
+        _modeAutoSignInRadio?.IsChecked == true ? DedicatedDeviceMode.AutoSignIn : DedicatedDeviceMode.None;
 
     public async Task InitializeAsync(AppServices services, IWindowsKioskController kiosk, CancellationToken ct)
     {
@@ -100,9 +100,9 @@ public partial class DedicatedDeviceStep : UserControl
         _applyStatus.Text = "Applying...";
         try
         {
-            // Every mode other than AutoSignInOnBoot reverts the configuration, so choosing None
+            // Every mode other than AutoSignIn reverts the configuration, so choosing None
             // and applying restores it.
-            var result = SelectedMode == DedicatedDeviceMode.AutoSignInOnBoot
+            var result = SelectedMode == DedicatedDeviceMode.AutoSignIn
                 ? await ApplyAutoSignInAsync(_cts.Token).ConfigureAwait(true)
                 : await _autologin.RevertAsync(_cts.Token).ConfigureAwait(true);
 
