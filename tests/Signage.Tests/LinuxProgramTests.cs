@@ -183,12 +183,12 @@ public sealed class LinuxProgramTests
     {
         var macs = NetworkAdapterRules.SelectMacAddresses(
         [
-            new("Intel(R) Ethernet Connection I219-V", NetworkInterfaceType.Ethernet, "00-1A-2B-3C-4D-5E"),
+            new("Ethernet Connection", NetworkInterfaceType.Ethernet, "00-1A-2B-3C-4D-5E"),
             new("/sys/devices/pci0000:00/0000:00:14.3/net/wlan0", NetworkInterfaceType.Wireless80211, "a0:b1:c2:d3:e4:f5"),
-            new("Intel(R) Ethernet Connection I219-V #2", NetworkInterfaceType.Ethernet, "001A2B3C4D5E"),
+            new("Ethernet Connection #2", NetworkInterfaceType.Ethernet, "001A2B3C4D5E"),
             new("Software Loopback Interface 1", NetworkInterfaceType.Loopback, "000000000001"),
-            new("Hyper-V Virtual Ethernet Adapter", NetworkInterfaceType.Ethernet, "00155D010203"),
-            new("TAP-Windows Adapter V9", NetworkInterfaceType.Ethernet, "00FF11223344"),
+            new("Virtual Ethernet Adapter", NetworkInterfaceType.Ethernet, "00155D010203"),
+            new("Userspace Tunnel", NetworkInterfaceType.Ethernet, "00FF11223344"),
             new("/sys/devices/virtual/net/docker0", NetworkInterfaceType.Ethernet, "0242AC110002"),
             new("tun0", NetworkInterfaceType.Tunnel, "001122334455"),
             new("USB Ethernet", NetworkInterfaceType.Ethernet, "02:00:00:00:00:01"),

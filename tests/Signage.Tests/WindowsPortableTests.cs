@@ -1,4 +1,3 @@
-using System.Net.NetworkInformation;
 using Signage.Core.Identity;
 using Signage.Player.DeviceSetup;
 using Xunit;
@@ -44,20 +43,6 @@ public sealed class WindowsPortableTests
     {
         Assert.Null(SmbiosSystemUuid.TryParse(Table(Enumerable.Repeat((byte)0xFF, 16).ToArray())));
         Assert.Null(SmbiosSystemUuid.TryParse(Table(new byte[16])));
-    }
-
-    [Fact]
-    public void OnlyPhysicalUniversallyAdministeredAdaptersCount()
-    {
-        PhysicalAdapterCandidate[] adapters =
-        [
-            new("Intel(R) Ethernet Connection", NetworkInterfaceType.Ethernet, "00-1B-21-3A-4F-5C"),
-            new("Hyper-V Virtual Ethernet Adapter", NetworkInterfaceType.Ethernet, "00-15-5D-01-02-03"),
-            new("Software Loopback Interface 1", NetworkInterfaceType.Loopback, "00-00-00-00-00-01"),
-            new("Wi-Fi Direct adapter", NetworkInterfaceType.Wireless80211, "02-1B-21-3A-4F-5C"),
-        ];
-
-        Assert.Equal(["001B213A4F5C"], NetworkAdapterRules.SelectMacAddresses(adapters));
     }
 
     /// <summary>

@@ -12,8 +12,7 @@ public static class NetworkAdapterRules
     /// <summary>Description fragments (case-insensitive) that mark a virtual or VPN adapter.</summary>
     private static readonly string[] VirtualMarkers =
     [
-        "virtual", "vpn", "hyper-v", "vmware", "virtualbox", "tap-", "wintun", "wireguard",
-        "pseudo", "miniport", "loopback",
+        "virtual", "vpn", "tunnel", "tap-", "pseudo", "miniport", "loopback",
     ];
 
     /// <summary>

@@ -7,12 +7,14 @@ public sealed class FileBeaconStateStore : IBeaconStateStore
 {
     private readonly string _path;
 
+    /// <summary>Keeps the state in the file at <paramref name="path"/>.</summary>
     public FileBeaconStateStore(string path)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         _path = path;
     }
 
+    /// <inheritdoc />
     public async Task<BeaconState?> GetAsync(CancellationToken ct)
     {
         try
@@ -27,6 +29,7 @@ public sealed class FileBeaconStateStore : IBeaconStateStore
         }
     }
 
+    /// <inheritdoc />
     public async Task SetAsync(BeaconState state, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(state);

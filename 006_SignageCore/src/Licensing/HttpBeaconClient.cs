@@ -14,12 +14,14 @@ public sealed class HttpBeaconClient : IBeaconClient
 
     private readonly HttpClient _http;
 
+    /// <summary>Fetches through <paramref name="http"/>.</summary>
     public HttpBeaconClient(HttpClient http)
     {
         ArgumentNullException.ThrowIfNull(http);
         _http = http;
     }
 
+    /// <inheritdoc />
     public async Task<string> FetchAsync(CancellationToken ct)
     {
         using var response = await _http.GetAsync(BeaconEndpoint, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);

@@ -343,7 +343,7 @@ public sealed class SyncEngine
             await _store.ReconcileRemovalsAsync(present, ct).ConfigureAwait(false);
         }
 
-        // A failed folder makes the outcome Failed even when every downloaded item succeeded; item
+        // A failed folder makes the outcome AuthoritativeListingFailed even when every downloaded item succeeded; item
         // failures alone give PartialFailure.
         var outcomeKind = failedFolders > 0
             ? SyncRunOutcome.AuthoritativeListingFailed

@@ -37,6 +37,7 @@ public sealed class WindowsKioskController : IWindowsKioskController, IDisposabl
     private WindowStyle _savedStyle;
     private ResizeMode _savedResize;
 
+    /// <summary>Logs what Windows refuses to <paramref name="log"/>.</summary>
     public WindowsKioskController(RotatingFileLogger log)
     {
         _log = log ?? throw new ArgumentNullException(nameof(log));
@@ -219,6 +220,7 @@ public sealed class WindowsKioskController : IWindowsKioskController, IDisposabl
         }
     }
 
+    /// <summary>Stops hiding the cursor and lets the display sleep again.</summary>
     public void Dispose()
     {
         _cursorTimer.Stop();
