@@ -121,6 +121,39 @@ public sealed class LinuxProgramTests
         File.WriteAllBytes(path, data.ToArray());
     }
 
+    [AvaloniaFact]
+    public void WeatherSlideShowsTheForecastDaysWithTodayMarked()
+    {
+        var today = DateOnly.FromDateTime(DateTime.Now);
+        var view = new WeatherSlideView();
+        view.Update(new Signage.Core.Models.WeatherSnapshot(
+            new("Boston, MA", 42.36, -71.06, "GeoNames", false), Signage.Core.Models.TemperatureUnit.Fahrenheit,
+            [new(today, "Sunny", "clear-day", 68, 52, "5 mph SW", 20), new(today.AddDays(1), null, null, null, null)],
+            DateTimeOffset.UtcNow, ""));
+
+        Assert.Equal("Boston, MA", view.LocationText.Text);
+        Assert.Contains("National Weather Service", view.MetaText.Text);
+        var lines = Assert.IsAssignableFrom<IReadOnlyList<WeatherDayLine>>(view.LandscapeDays.ItemsSource);
+        Assert.Equal([true, false], lines.Select(line => line.IsToday));
+        Assert.Equal(("Sunny", false, true), (lines[0].Condition, lines[0].EmptyVisible, lines[1].EmptyVisible));
+    }
+
+    [Fact]
+    public void SingleInstanceLockRefusesASecondHolderUntilTheFirstLetsGo()
+    {
+        using var dir = new TempDir();
+        using (var first = SingleInstanceGuard.TryAcquire(dir.File("run/solo.lock")))
+        {
+            Assert.Equal(SingleInstanceLockOutcome.Acquired, first.Outcome);
+            using var second = SingleInstanceGuard.TryAcquire(dir.File("run/solo.lock"));
+            Assert.Equal(SingleInstanceLockOutcome.HeldByAnotherInstance, second.Outcome);
+        }
+        using (var again = SingleInstanceGuard.TryAcquire(dir.File("run/solo.lock")))
+        {
+            Assert.Equal(SingleInstanceLockOutcome.Acquired, again.Outcome);
+        }
+    }
+
     [Fact]
     public async Task GreetdAutologinWritesInitialSessionAndRevertRestoresTheEarlierFile()
     {

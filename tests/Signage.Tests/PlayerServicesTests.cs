@@ -40,13 +40,13 @@ public sealed class PlayerServicesTests
         public AppServices Services { get; private set; } = null!;
         public PlayerHost Host { get; private set; } = null!;
 
-        public static async Task<Rig> OpenAsync()
+        public static async Task<Rig> OpenAsync(TrustedIssuerKeys? issuerKeys = null)
         {
             var rig = new Rig();
             var paths = AppPaths.ForLocalAppData(rig.Dir.File("state"));
             rig.Services = await AppServices.CreateAsync(paths, rig.Clock,
                 new SoftwareDeviceIdentity(paths.DeviceKeyPath, new FixedComponents(), rig.Clock),
-                new PngValidator(), () => new HttpClient(), beaconClient: new OfflineBeacon());
+                new PngValidator(), () => new HttpClient(), issuerKeys, beaconClient: new OfflineBeacon());
             // The background loops wait forever, so only the test's own calls sync.
             rig.Host = new PlayerHost(rig.Services, delay: (_, ct) => Task.Delay(Timeout.Infinite, ct));
             return rig;
@@ -93,6 +93,31 @@ public sealed class PlayerServicesTests
         Assert.True(trial.Remaining > TimeSpan.Zero);
         Assert.Equal(rig.Clock.UtcNow, trial.State.ServerStartUtc);
         Assert.True((await rig.Services.Settings.LoadAsync(Ct)).FirstSetupCompleted);
+    }
+
+    [Fact]
+    public async Task TrialEndAsksForActivationUntilALicenceFileArrivesThroughSync()
+    {
+        using var issuer = new TestIssuer();
+        await using var rig = await Rig.OpenAsync(issuer.Keys);
+        var folder = Directory.CreateDirectory(rig.Dir.File("pictures")).FullName;
+        File.Copy(Picture, Path.Combine(folder, "a.png"));
+        await rig.Host.CompleteFirstSetupAsync(PlayerSettings.Default with { FolderUrls = [folder] }, Ct);
+        await rig.Host.StartAsync(Ct);
+
+        rig.Clock.Advance(TimeSpan.FromDays(8));
+        var expired = await rig.Host.BuildStateAsync(Ct);
+        Assert.True(expired.TrialExpired);
+        Assert.False(expired.IsLicensed);
+
+        var device = (await rig.Services.Identity.GetEnrollmentAsync(Ct))!;
+        File.WriteAllText(Path.Combine(folder, "player" + LicenseFileHandler.FileExtension),
+            issuer.SignLicense(issuer.Payload(device, rig.Clock.UtcNow)));
+        await rig.Host.Sync!.RunOnceNowAsync(Ct);
+
+        var licensed = await rig.Host.BuildStateAsync(Ct);
+        Assert.True(licensed.IsLicensed);
+        Assert.False(licensed.TrialExpired);
     }
 
     [Fact]
