@@ -3,10 +3,8 @@ using System.Net.NetworkInformation;
 using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
-using Avalonia.Threading;
 using Signage.Core.Identity;
 using Signage.Linux;
 using Signage.Linux.Kiosk;
@@ -20,34 +18,16 @@ namespace Signage.Tests;
 
 public sealed class LinuxProgramTests
 {
-    private static async Task<AppServices> ServicesAsync(TempDir dir)
-    {
-        var clock = new TestClock();
-        var paths = AppPaths.ForLocalAppData(dir.File("state")).EnsureCreated();
-        return await AppServices.CreateAsync(paths, clock,
-            new SoftwareDeviceIdentity(paths.DeviceKeyPath, new FixedComponents(), clock),
-            new AvaloniaMediaValidator(), http: () => new HttpClient());
-    }
-
-    private static async Task UntilAsync(Func<bool> done, int tries = 500)
-    {
-        for (var i = 0; i < tries && !done(); i++)
-        {
-            await Task.Delay(20);
-            Dispatcher.UIThread.RunJobs();
-        }
-        Assert.True(done());
-    }
+    private static Task UntilAsync(Func<bool> done, int tries) => HeadlessUi.UntilAsync(done, tries);
 
     private static void Click(Window window, string content) =>
-        window.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, content))
-            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        HeadlessUi.Click(window.GetLogicalDescendants().OfType<Button>().Single(b => Equals(b.Content, content)));
 
     [AvaloniaFact]
     public async Task TermsAgreeRecordsAcceptanceAndDeclineDoesNot()
     {
-        using var dir = new TempDir();
-        await using var services = await ServicesAsync(dir);
+        await using var rig = await PlayerRig.OpenAsync(new AvaloniaMediaValidator());
+        var services = rig.Services;
         var store = TermsAcceptanceStore.For(services.Paths);
         var next = new List<Window>();
 
@@ -67,12 +47,11 @@ public sealed class LinuxProgramTests
     [AvaloniaFact]
     public async Task PlayerShowsASeedThenSyncedPicturesInTurnAndTheFallbackForAMissingOne()
     {
-        using var dir = new TempDir();
-        var pictures = Directory.CreateDirectory(dir.File("pictures")).FullName;
+        await using var rig = await PlayerRig.OpenAsync(new AvaloniaMediaValidator());
+        var (services, host) = (rig.Services, rig.Host);
+        var pictures = Directory.CreateDirectory(rig.Dir.File("pictures")).FullName;
         WritePng(Path.Combine(pictures, "a.png"), SKColors.CornflowerBlue);
         WritePng(Path.Combine(pictures, "b.png"), SKColors.Orange);
-        await using var services = await ServicesAsync(dir);
-        await using var host = new PlayerHost(services, delay: (_, ct) => Task.Delay(Timeout.Infinite, ct));
         await host.CompleteFirstSetupAsync(PlayerSettings.Default with
         {
             FolderUrls = [pictures],

@@ -1,9 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using Avalonia.Threading;
-using Signage.Core.Identity;
 using Signage.Linux;
 using Signage.Linux.Kiosk;
 using Signage.Linux.Media;
@@ -17,23 +14,17 @@ public sealed class MaintenanceWindowTests
     /// <summary>The maintenance window over AppServices and PlayerHost on a temporary root, shown headless.</summary>
     private sealed class Rig : IAsyncDisposable
     {
-        public TempDir Dir { get; } = new();
-        public AppServices Services { get; private set; } = null!;
-        public PlayerHost Host { get; private set; } = null!;
+        public TempDir Dir => _player.Dir;
+        public AppServices Services => _player.Services;
+        public PlayerHost Host => _player.Host;
         public MaintenanceWindow Window { get; private set; } = null!;
+        private PlayerRig _player = null!;
         private LinuxKioskController _kiosk = null!;
 
         public static async Task<Rig> OpenAsync(string? pin = null, string? folder = null)
         {
-            var rig = new Rig();
-            var clock = new TestClock();
-            var paths = AppPaths.ForLocalAppData(rig.Dir.File("state")).EnsureCreated();
-            rig.Services = await AppServices.CreateAsync(paths, clock,
-                new SoftwareDeviceIdentity(paths.DeviceKeyPath, new FixedComponents(), clock),
-                new AvaloniaMediaValidator(), http: () => new HttpClient());
+            var rig = new Rig { _player = await PlayerRig.OpenAsync(new AvaloniaMediaValidator()) };
             if (pin is not null) await rig.Services.Maintenance.SetPinAsync(pin, CancellationToken.None);
-            // The background loops wait forever, so only the window's own actions sync.
-            rig.Host = new PlayerHost(rig.Services, delay: (_, ct) => Task.Delay(Timeout.Infinite, ct));
             if (folder is not null)
             {
                 await rig.Host.CompleteFirstSetupAsync(PlayerSettings.Default with { FolderUrls = [folder] }, CancellationToken.None);
@@ -46,32 +37,21 @@ public sealed class MaintenanceWindowTests
             return rig;
         }
 
-        public T Get<T>(string name) where T : Control => Window.FindControl<T>(name)!;
+        public T Get<T>(string name) where T : Control => HeadlessUi.Get<T>(Window, name);
 
-        public string? Text(string name) => Get<TextBlock>(name).Text;
+        public string? Text(string name) => HeadlessUi.Text(Window, name);
 
-        public void Click(string name) => Click(Get<Button>(name));
+        public void Click(string name) => HeadlessUi.Click(Window, name);
 
-        public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        public static void Click(Button button) => HeadlessUi.Click(button);
 
-        /// <summary>Lets the window's awaited work run until <paramref name="done"/> holds.</summary>
-        public static async Task UntilAsync(Func<bool> done)
-        {
-            for (var i = 0; i < 500 && !done(); i++)
-            {
-                await Task.Delay(20);
-                Dispatcher.UIThread.RunJobs();
-            }
-            Assert.True(done());
-        }
+        public static Task UntilAsync(Func<bool> done) => HeadlessUi.UntilAsync(done);
 
         public async ValueTask DisposeAsync()
         {
             Window.Close();
             _kiosk.Dispose();
-            await Host.DisposeAsync();
-            await Services.DisposeAsync();
-            Dir.Dispose();
+            await _player.DisposeAsync();
         }
     }
 

@@ -33,31 +33,11 @@ public sealed class PlayerServicesTests
         public Task<string> FetchAsync(CancellationToken ct) => throw new HttpRequestException("offline");
     }
 
-    private sealed class Rig : IAsyncDisposable
+    /// <summary>The player services with the PNG validator, the caller's issuer keys and an offline beacon.</summary>
+    private static class Rig
     {
-        public TempDir Dir { get; } = new();
-        public TestClock Clock { get; } = new();
-        public AppServices Services { get; private set; } = null!;
-        public PlayerHost Host { get; private set; } = null!;
-
-        public static async Task<Rig> OpenAsync(TrustedIssuerKeys? issuerKeys = null)
-        {
-            var rig = new Rig();
-            var paths = AppPaths.ForLocalAppData(rig.Dir.File("state"));
-            rig.Services = await AppServices.CreateAsync(paths, rig.Clock,
-                new SoftwareDeviceIdentity(paths.DeviceKeyPath, new FixedComponents(), rig.Clock),
-                new PngValidator(), () => new HttpClient(), issuerKeys, beaconClient: new OfflineBeacon());
-            // The background loops wait forever, so only the test's own calls sync.
-            rig.Host = new PlayerHost(rig.Services, delay: (_, ct) => Task.Delay(Timeout.Infinite, ct));
-            return rig;
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            await Host.DisposeAsync();
-            await Services.DisposeAsync();
-            Dir.Dispose();
-        }
+        public static Task<PlayerRig> OpenAsync(TrustedIssuerKeys? issuerKeys = null)
+            => PlayerRig.OpenAsync(new PngValidator(), issuerKeys, new OfflineBeacon());
     }
 
     [Fact]

@@ -1,8 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Avalonia.Interactivity;
-using Avalonia.Threading;
-using Signage.Core.Identity;
 using Signage.Linux;
 using Signage.Linux.Kiosk;
 using Signage.Linux.Media;
@@ -16,58 +13,41 @@ public sealed class SetupWindowTests
     /// <summary>The setup wizard over AppServices on a temporary root, shown headless.</summary>
     private sealed class Wizard : IAsyncDisposable
     {
-        public TempDir Dir { get; } = new();
-        public AppServices Services { get; private set; } = null!;
+        public TempDir Dir => _player.Dir;
+        public AppServices Services => _player.Services;
         public SetupWindow Window { get; private set; } = null!;
         public List<bool> Reports { get; } = [];
-        private PlayerHost _host = null!;
+        private PlayerRig _player = null!;
         private LinuxKioskController _kiosk = null!;
 
         public static async Task<Wizard> OpenAsync()
         {
-            var wizard = new Wizard();
-            var clock = new TestClock();
-            var paths = AppPaths.ForLocalAppData(wizard.Dir.File("state")).EnsureCreated();
-            wizard.Services = await AppServices.CreateAsync(paths, clock,
-                new SoftwareDeviceIdentity(paths.DeviceKeyPath, new FixedComponents(), clock),
-                new AvaloniaMediaValidator(), http: () => new HttpClient());
-            wizard._host = new PlayerHost(wizard.Services);
+            var wizard = new Wizard { _player = await PlayerRig.OpenAsync(new AvaloniaMediaValidator(), loopsWaitForever: false) };
             wizard._kiosk = new LinuxKioskController(wizard.Services.Log);
-            wizard.Window = new SetupWindow(wizard.Services, wizard._host, wizard._kiosk, PlayerSettings.Default);
+            wizard.Window = new SetupWindow(wizard.Services, wizard._player.Host, wizard._kiosk, PlayerSettings.Default);
             wizard.Window.SetupFinished += (_, completed) => wizard.Reports.Add(completed);
             wizard.Window.Show();
             return wizard;
         }
 
-        public T Get<T>(string name) where T : Control => Window.FindControl<T>(name)!;
+        public T Get<T>(string name) where T : Control => HeadlessUi.Get<T>(Window, name);
 
-        public string? Text(string name) => Get<TextBlock>(name).Text;
+        public string? Text(string name) => HeadlessUi.Text(Window, name);
 
-        public void Click(string name) => Get<Button>(name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        public void Click(string name) => HeadlessUi.Click(Window, name);
 
         public void Next(int times = 1)
         {
             for (var i = 0; i < times; i++) Click("NextButton");
         }
 
-        /// <summary>Lets the window's awaited work run until <paramref name="done"/> holds.</summary>
-        public static async Task UntilAsync(Func<bool> done)
-        {
-            for (var i = 0; i < 250 && !done(); i++)
-            {
-                await Task.Delay(20);
-                Dispatcher.UIThread.RunJobs();
-            }
-            Assert.True(done());
-        }
+        public static Task UntilAsync(Func<bool> done) => HeadlessUi.UntilAsync(done);
 
         public async ValueTask DisposeAsync()
         {
             Window.Close();
             _kiosk.Dispose();
-            await _host.DisposeAsync();
-            await Services.DisposeAsync();
-            Dir.Dispose();
+            await _player.DisposeAsync();
         }
     }
 

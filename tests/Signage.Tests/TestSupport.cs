@@ -4,6 +4,7 @@ using Signage.Core.Contracts;
 using Signage.Core.Identity;
 using Signage.Core.Licensing;
 using Signage.Core.Models;
+using Signage.Player;
 
 namespace Signage.Tests;
 
@@ -30,6 +31,38 @@ public sealed class TempDir : IDisposable
     public void Dispose()
     {
         try { Directory.Delete(Path, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
+
+/// <summary>AppServices and a PlayerHost as CreateAsync joins them on a temporary root, with a software identity and a test clock.</summary>
+public sealed class PlayerRig : IAsyncDisposable
+{
+    public TempDir Dir { get; } = new();
+    public TestClock Clock { get; } = new();
+    public AppServices Services { get; private set; } = null!;
+    public PlayerHost Host { get; private set; } = null!;
+
+    /// <summary>Opens the services with the caller's validator, issuer keys and beacon client; the host's loops wait forever unless told otherwise.</summary>
+    public static async Task<PlayerRig> OpenAsync(
+        IMediaValidator validator, TrustedIssuerKeys? issuerKeys = null, IBeaconClient? beaconClient = null, bool loopsWaitForever = true)
+    {
+        var rig = new PlayerRig();
+        var paths = AppPaths.ForLocalAppData(rig.Dir.File("state"));
+        rig.Services = await AppServices.CreateAsync(paths, rig.Clock,
+            new SoftwareDeviceIdentity(paths.DeviceKeyPath, new FixedComponents(), rig.Clock),
+            validator, () => new HttpClient(), issuerKeys, beaconClient: beaconClient);
+        // Unless told otherwise the background loops wait forever, so only the test's own calls sync.
+        rig.Host = loopsWaitForever
+            ? new PlayerHost(rig.Services, delay: (_, ct) => Task.Delay(Timeout.Infinite, ct))
+            : new PlayerHost(rig.Services);
+        return rig;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Host.DisposeAsync();
+        await Services.DisposeAsync();
+        Dir.Dispose();
     }
 }
 
