@@ -113,21 +113,7 @@ public sealed class PlayerHost : IAsyncDisposable
             await Sync.StopAsync(ct).ConfigureAwait(false);
         }
 
-        if (_weatherCts is not null)
-        {
-            await _weatherCts.CancelAsync().ConfigureAwait(false);
-            if (_weatherLoop is not null)
-            {
-                // The wait is bounded by the caller's token. Cancellation from either the loop or
-                // the wait is swallowed.
-                try { await _weatherLoop.WaitAsync(ct).ConfigureAwait(false); } catch (OperationCanceledException) { }
-            }
-            _weatherCts.Dispose();
-            // Clearing the fields makes a second StopAsync, such as the one from DisposeAsync,
-            // skip the weather and beacon loops.
-            _weatherCts = null;
-            _weatherLoop = null;
-        }
+        await StopWeatherLoopAsync(ct).ConfigureAwait(false);
 
         if (_beaconCts is not null)
         {
@@ -152,6 +138,19 @@ public sealed class PlayerHost : IAsyncDisposable
         var withTrial = settings with { FirstSetupCompleted = true, TrialStartUtc = startedUtc };
         await _services.Settings.SaveAsync(withTrial, ct).ConfigureAwait(false);
         Settings = await _services.Settings.LoadAsync(ct).ConfigureAwait(false);
+
+        // While the host runs, a changed weather ZIP, unit or on/off takes effect at once: the
+        // place is resolved again, the old place's forecast dropped and the loop restarted.
+        if (Sync is not null && (current.WeatherEnabled, current.WeatherZip, current.WeatherUnit)
+            != (Settings.WeatherEnabled, Settings.WeatherZip, Settings.WeatherUnit))
+        {
+            await StopWeatherLoopAsync(ct).ConfigureAwait(false);
+            _weatherLocation = Settings.WeatherEnabled && Settings.WeatherZip is not null && _services.Locations is { } locations
+                ? await locations.ResolveAsync(Settings.WeatherZip, ct).ConfigureAwait(false)
+                : null;
+            (_weather, _weatherFetchedUtc, _weatherNotBeforeUtc) = (null, null, null);
+            StartWeatherLoop(CancellationToken.None);
+        }
 
         var license = await _services.LicenseStore.GetAsync(ct).ConfigureAwait(false);
         // A server trial is started only when there is no licence or it has no server start time.
@@ -262,6 +261,25 @@ public sealed class PlayerHost : IAsyncDisposable
         // Either the caller's token or StopAsync ends the loop. Passing None to Task.Run lets the
         // loop start and exit at its own check.
         _weatherLoop = Task.Run(() => WeatherLoopAsync(_weatherCts.Token), CancellationToken.None);
+    }
+
+    private async Task StopWeatherLoopAsync(CancellationToken ct)
+    {
+        if (_weatherCts is not null)
+        {
+            await _weatherCts.CancelAsync().ConfigureAwait(false);
+            if (_weatherLoop is not null)
+            {
+                // The wait is bounded by the caller's token. Cancellation from either the loop or
+                // the wait is swallowed.
+                try { await _weatherLoop.WaitAsync(ct).ConfigureAwait(false); } catch (OperationCanceledException) { }
+            }
+            _weatherCts.Dispose();
+            // Clearing the fields makes a second StopAsync, such as the one from DisposeAsync,
+            // skip the weather and beacon loops.
+            _weatherCts = null;
+            _weatherLoop = null;
+        }
     }
 
     private void StartBeaconLoop(CancellationToken ct)

@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using Signage.Core.Contracts;
 using Signage.Core.Identity;
 using Signage.Core.Licensing;
+using Signage.Core.Models;
 using Signage.Player;
 using Xunit;
 
@@ -36,8 +37,8 @@ public sealed class PlayerServicesTests
     /// <summary>The player services with the PNG validator, the caller's issuer keys and an offline beacon.</summary>
     private static class Rig
     {
-        public static Task<PlayerRig> OpenAsync(TrustedIssuerKeys? issuerKeys = null)
-            => PlayerRig.OpenAsync(new PngValidator(), issuerKeys, new OfflineBeacon());
+        public static Task<PlayerRig> OpenAsync(TrustedIssuerKeys? issuerKeys = null, HttpMessageHandler? web = null)
+            => PlayerRig.OpenAsync(new PngValidator(), issuerKeys, new OfflineBeacon(), web: web);
     }
 
     [Fact]
@@ -147,6 +148,63 @@ public sealed class PlayerServicesTests
         Assert.True(File.Exists(paths.DatabasePath));
         Assert.True(result.FilesDeleted >= 1);
         Assert.True(result.FilesProtected >= 1);
+    }
+
+    [Fact]
+    public async Task ClearedPicturesComeBackOnTheNextSync()
+    {
+        await using var rig = await Rig.OpenAsync();
+        var folder = Directory.CreateDirectory(rig.Dir.File("pictures")).FullName;
+        File.Copy(Picture, Path.Combine(folder, "a.png"));
+        File.Copy(Picture, Path.Combine(folder, "b.png"));
+        await rig.Host.CompleteFirstSetupAsync(PlayerSettings.Default with { FolderUrls = [folder] }, Ct);
+        await rig.Host.StartAsync(Ct);
+        await rig.Host.Sync!.RunOnceNowAsync(Ct);
+
+        CacheMaintenance.ClearCachedContent(rig.Services.Paths, rig.Host.Settings);
+        await rig.Host.Sync.RunOnceNowAsync(Ct);
+
+        var state = await rig.Host.BuildStateAsync(Ct);
+        Assert.Equal(2, state.Revision!.Entries.Count);
+        Assert.All(state.AssetPaths.Values, path => Assert.True(File.Exists(path)));
+    }
+
+    [Fact]
+    public async Task SavedWeatherSettingsReachTheRunningPlayer()
+    {
+        var web = new FakeWebHandler(uri => uri.AbsolutePath switch
+        {
+            "/points/41.8858,-87.6181" => FakeWebHandler.Text("""{"properties":{"forecast":"https://api.weather.gov/gridpoints/LOT/1,1/forecast"}}"""),
+            "/points/40.7484,-73.9967" => FakeWebHandler.Text("""{"properties":{"forecast":"https://api.weather.gov/gridpoints/OKX/2,2/forecast"}}"""),
+            _ when uri.AbsolutePath.EndsWith("/forecast", StringComparison.Ordinal) => FakeWebHandler.Text("""
+                {"properties":{"periods":[{"name":"Today","startTime":"2026-06-01T06:00:00-04:00","isDaytime":true,"temperature":75,"temperatureUnit":"F","shortForecast":"Sunny"}]}}
+                """),
+            _ => null,
+        });
+        await using var rig = await Rig.OpenAsync(web: web);
+        var chicago = PlayerSettings.Default with { WeatherEnabled = true, WeatherZip = "60601" };
+        await rig.Host.CompleteFirstSetupAsync(chicago, Ct);
+        await rig.Host.StartAsync(Ct);
+        Assert.Equal("Chicago, IL", (await WeatherAsync(rig)).Location.DisplayName);
+
+        await rig.Host.CompleteFirstSetupAsync(chicago with { WeatherZip = "10001" }, Ct);
+
+        Assert.Equal("New York, NY", rig.Host.WeatherLocationName);
+        Assert.Equal("New York, NY", (await WeatherAsync(rig)).Location.DisplayName);
+    }
+
+    /// <summary>The forecast in the next built state, once the weather loop has fetched one.</summary>
+    private static async Task<WeatherSnapshot> WeatherAsync(PlayerRig rig)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            if ((await rig.Host.BuildStateAsync(Ct)).Weather is { } weather)
+            {
+                return weather;
+            }
+            await Task.Delay(50, Ct);
+        }
+        throw new TimeoutException("no forecast arrived");
     }
 
     [Fact]

@@ -42,15 +42,16 @@ public sealed class PlayerRig : IAsyncDisposable
     public AppServices Services { get; private set; } = null!;
     public PlayerHost Host { get; private set; } = null!;
 
-    /// <summary>Opens the services with the caller's validator, issuer keys and beacon client; the host's loops wait forever unless told otherwise.</summary>
+    /// <summary>Opens the services with the caller's validator, issuer keys, beacon client and web handler; the host's loops wait forever unless told otherwise.</summary>
     public static async Task<PlayerRig> OpenAsync(
-        IMediaValidator validator, TrustedIssuerKeys? issuerKeys = null, IBeaconClient? beaconClient = null, bool loopsWaitForever = true)
+        IMediaValidator validator, TrustedIssuerKeys? issuerKeys = null, IBeaconClient? beaconClient = null, bool loopsWaitForever = true,
+        HttpMessageHandler? web = null)
     {
         var rig = new PlayerRig();
         var paths = AppPaths.ForLocalAppData(rig.Dir.File("state"));
         rig.Services = await AppServices.CreateAsync(paths, rig.Clock,
             new SoftwareDeviceIdentity(paths.DeviceKeyPath, new FixedComponents(), rig.Clock),
-            validator, () => new HttpClient(), issuerKeys, beaconClient: beaconClient);
+            validator, () => web is null ? new HttpClient() : new HttpClient(web, disposeHandler: false), issuerKeys, beaconClient: beaconClient);
         // Unless told otherwise the background loops wait forever, so only the test's own calls sync.
         rig.Host = loopsWaitForever
             ? new PlayerHost(rig.Services, delay: (_, ct) => Task.Delay(Timeout.Infinite, ct))

@@ -286,6 +286,10 @@ public partial class App : Application
         // handler yields.
         e.Handled = true;
 
+        // As at EnsureTermsAccepted: closing the only window would otherwise end the application
+        // before the new player window exists.
+        var savedMode = ShutdownMode;
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         try
         {
             if (_player is not null)
@@ -303,6 +307,10 @@ public partial class App : Application
         {
             _services?.Log.Write("crash", "playback restart failed: " + restartException);
             Shutdown(3);
+        }
+        finally
+        {
+            ShutdownMode = savedMode;
         }
     }
 

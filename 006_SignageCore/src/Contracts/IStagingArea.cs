@@ -36,5 +36,10 @@ public interface IStagingArea
     /// </summary>
     Task<string> PromoteAsync(StagedFile staged, string finalFileName, CancellationToken ct);
 
+    /// <summary>
+    /// Whether a promoted file of that name is still in place.
+    /// </summary>
+    bool IsPromoted(string finalFileName);
+
     Task DiscardAsync(StagedFile staged, CancellationToken ct);
 }

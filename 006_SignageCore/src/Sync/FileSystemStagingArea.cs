@@ -102,6 +102,8 @@ public sealed class FileSystemStagingArea : IStagingArea
         return Task.FromResult(finalPath);
     }
 
+    public bool IsPromoted(string finalFileName) => File.Exists(Path.Combine(_assetDirectory, finalFileName));
+
     public Task DiscardAsync(StagedFile staged, CancellationToken ct)
     {
         // Deletes both variants because the caller may discard before or after completion.

@@ -221,13 +221,14 @@ public sealed class SyncEngine
             publishedByKey.TryGetValue(key, out var published);
 
             // An item counts as unchanged only when its revision marker matches the published
-            // asset's marker exactly, by ordinal comparison; then it is reused without
-            // downloading.
+            // asset's marker exactly, by ordinal comparison, and its promoted file is still in the
+            // cache; then it is reused without downloading.
             var unchanged = published is not null
                 && string.Equals(
                     published.RevisionMarker,
                     item.RevisionMarker,
-                    StringComparison.Ordinal);
+                    StringComparison.Ordinal)
+                && _staging.IsPromoted(published.LocalFileName);
             if (unchanged)
             {
                 entries.Add(ToEntry(published!, entries.Count));
