@@ -63,20 +63,6 @@ public sealed class PlayerServicesTests
     }
 
     [Fact]
-    public async Task FirstSetupStartsTheTrial()
-    {
-        await using var rig = await Rig.OpenAsync();
-        Assert.True((await rig.Services.Trial.EvaluateAsync(Ct)).IsExpired);
-
-        var trial = await rig.Host.CompleteFirstSetupAsync(PlayerSettings.Default, Ct);
-
-        Assert.False(trial.IsExpired);
-        Assert.True(trial.Remaining > TimeSpan.Zero);
-        Assert.Equal(rig.Clock.UtcNow, trial.State.ServerStartUtc);
-        Assert.True((await rig.Services.Settings.LoadAsync(Ct)).FirstSetupCompleted);
-    }
-
-    [Fact]
     public async Task TrialEndAsksForActivationUntilALicenceFileArrivesThroughSync()
     {
         using var issuer = new TestIssuer();

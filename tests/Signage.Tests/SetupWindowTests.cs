@@ -5,6 +5,7 @@ using Signage.Linux.Kiosk;
 using Signage.Linux.Media;
 using Signage.Player;
 using Xunit;
+using static Signage.Tests.HeadlessUi;
 
 namespace Signage.Tests;
 
@@ -13,41 +14,31 @@ public sealed class SetupWindowTests
     /// <summary>The setup wizard over AppServices on a temporary root, shown headless.</summary>
     private sealed class Wizard : IAsyncDisposable
     {
-        public TempDir Dir => _player.Dir;
-        public AppServices Services => _player.Services;
+        public PlayerRig Player { get; private set; } = null!;
         public SetupWindow Window { get; private set; } = null!;
         public List<bool> Reports { get; } = [];
-        private PlayerRig _player = null!;
         private LinuxKioskController _kiosk = null!;
 
         public static async Task<Wizard> OpenAsync()
         {
-            var wizard = new Wizard { _player = await PlayerRig.OpenAsync(new AvaloniaMediaValidator(), loopsWaitForever: false) };
-            wizard._kiosk = new LinuxKioskController(wizard.Services.Log);
-            wizard.Window = new SetupWindow(wizard.Services, wizard._player.Host, wizard._kiosk, PlayerSettings.Default);
+            var wizard = new Wizard { Player = await PlayerRig.OpenAsync(new AvaloniaMediaValidator(), loopsWaitForever: false) };
+            wizard._kiosk = new LinuxKioskController(wizard.Player.Services.Log);
+            wizard.Window = new SetupWindow(wizard.Player.Services, wizard.Player.Host, wizard._kiosk, PlayerSettings.Default);
             wizard.Window.SetupFinished += (_, completed) => wizard.Reports.Add(completed);
             wizard.Window.Show();
             return wizard;
         }
 
-        public T Get<T>(string name) where T : Control => HeadlessUi.Get<T>(Window, name);
-
-        public string? Text(string name) => HeadlessUi.Text(Window, name);
-
-        public void Click(string name) => HeadlessUi.Click(Window, name);
-
         public void Next(int times = 1)
         {
-            for (var i = 0; i < times; i++) Click("NextButton");
+            for (var i = 0; i < times; i++) Click(Window, "NextButton");
         }
-
-        public static Task UntilAsync(Func<bool> done) => HeadlessUi.UntilAsync(done);
 
         public async ValueTask DisposeAsync()
         {
             Window.Close();
             _kiosk.Dispose();
-            await _player.DisposeAsync();
+            await Player.DisposeAsync();
         }
     }
 
@@ -55,30 +46,34 @@ public sealed class SetupWindowTests
     public async Task WizardChecksTheFolderTakesAPinAndFinishesWithTheTrialStarted()
     {
         await using var wizard = await Wizard.OpenAsync();
-        var pictures = Directory.CreateDirectory(wizard.Dir.File("pictures")).FullName;
+        var pictures = Directory.CreateDirectory(wizard.Player.Dir.File("pictures")).FullName;
         File.WriteAllBytes(Path.Combine(pictures, "a.jpg"), [0xFF, 0xD8]);
         File.WriteAllBytes(Path.Combine(pictures, "b.png"), [0x89, 0x50]);
+        Assert.True((await wizard.Player.Services.Trial.EvaluateAsync(CancellationToken.None)).IsExpired);
 
         wizard.Next();
-        wizard.Get<TextBox>("FolderOneBox").Text = pictures;
-        wizard.Click("FolderOnePreviewButton");
-        await Wizard.UntilAsync(() => wizard.Text("FolderOneStatus") == "Folder on this PC: 2 image(s) found.");
+        Get<TextBox>(wizard.Window, "FolderOneBox").Text = pictures;
+        Click(wizard.Window, "FolderOnePreviewButton");
+        await UntilAsync(() => Text(wizard.Window, "FolderOneStatus") == "Folder on this PC: 2 image(s) found.");
 
         wizard.Next();
-        wizard.Get<TextBox>("DurationBox").Text = "12";
+        Get<TextBox>(wizard.Window, "DurationBox").Text = "12";
         wizard.Next(2);
-        wizard.Get<TextBox>("PinBox").Text = "4821";
-        wizard.Get<TextBox>("PinConfirmBox").Text = "4821";
+        Get<TextBox>(wizard.Window, "PinBox").Text = "4821";
+        Get<TextBox>(wizard.Window, "PinConfirmBox").Text = "4821";
         wizard.Next(2);
-        await Wizard.UntilAsync(() => wizard.Text("StepTitle") == "You're set");
+        await UntilAsync(() => Text(wizard.Window, "StepTitle") == "You're set");
 
-        var saved = await wizard.Services.Settings.LoadAsync(CancellationToken.None);
+        var saved = await wizard.Player.Services.Settings.LoadAsync(CancellationToken.None);
         Assert.Equal([pictures], saved.FolderUrls);
         Assert.Equal(TimeSpan.FromSeconds(12), saved.SlideDuration);
         Assert.True(MaintenanceAccess.MatchesPin(saved.Pin!, "4821"));
         Assert.True(saved.FirstSetupCompleted);
-        Assert.False((await wizard.Services.Trial.EvaluateAsync(CancellationToken.None)).IsExpired);
-        Assert.StartsWith("Trial: ", wizard.Text("FinishTrialText"));
+        var trial = await wizard.Player.Services.Trial.EvaluateAsync(CancellationToken.None);
+        Assert.False(trial.IsExpired);
+        Assert.True(trial.Remaining > TimeSpan.Zero);
+        Assert.Equal(wizard.Player.Clock.UtcNow, trial.State.ServerStartUtc);
+        Assert.StartsWith("Trial: ", Text(wizard.Window, "FinishTrialText"));
 
         wizard.Next();
         Assert.Equal([true], wizard.Reports);
@@ -89,23 +84,23 @@ public sealed class SetupWindowTests
     {
         await using var wizard = await Wizard.OpenAsync();
 
-        wizard.Get<TextBox>("FolderOneBox").Text = wizard.Dir.File("no-such-folder");
-        wizard.Click("FolderOnePreviewButton");
-        await Wizard.UntilAsync(() =>
-            wizard.Text("FolderOneStatus") == "That link was not recognised as a Google Drive or pCloud folder.");
+        Get<TextBox>(wizard.Window, "FolderOneBox").Text = wizard.Player.Dir.File("no-such-folder");
+        Click(wizard.Window, "FolderOnePreviewButton");
+        await UntilAsync(() =>
+            Text(wizard.Window, "FolderOneStatus") == "That link was not recognised as a Google Drive or pCloud folder.");
 
         wizard.Next(4);
-        wizard.Get<TextBox>("PinBox").Text = "4821";
-        wizard.Get<TextBox>("PinConfirmBox").Text = "4822";
+        Get<TextBox>(wizard.Window, "PinBox").Text = "4821";
+        Get<TextBox>(wizard.Window, "PinConfirmBox").Text = "4822";
         wizard.Next();
-        Assert.Equal("The two PINs do not match.", wizard.Text("PinStatus"));
-        Assert.Equal("Maintenance PIN", wizard.Text("StepTitle"));
+        Assert.Equal("The two PINs do not match.", Text(wizard.Window, "PinStatus"));
+        Assert.Equal("Maintenance PIN", Text(wizard.Window, "StepTitle"));
 
-        wizard.Get<TextBox>("DurationBox").Text = "0";
-        wizard.Get<TextBox>("PinConfirmBox").Text = "4821";
+        Get<TextBox>(wizard.Window, "DurationBox").Text = "0";
+        Get<TextBox>(wizard.Window, "PinConfirmBox").Text = "4821";
         wizard.Next(2);
-        await Wizard.UntilAsync(() => wizard.Text("FinishStatus")?.StartsWith("Seconds per image must be between") == true);
-        Assert.False((await wizard.Services.Settings.LoadAsync(CancellationToken.None)).FirstSetupCompleted);
+        await UntilAsync(() => Text(wizard.Window, "FinishStatus")?.StartsWith("Seconds per image must be between") == true);
+        Assert.False((await wizard.Player.Services.Settings.LoadAsync(CancellationToken.None)).FirstSetupCompleted);
 
         wizard.Window.Close();
         Assert.Equal([false], wizard.Reports);

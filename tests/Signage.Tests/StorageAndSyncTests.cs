@@ -59,7 +59,6 @@ public sealed class StorageAndSyncTests : IDisposable
         await settings.EnsureCreatedAsync(default);
         var licences = new SqliteLicenseStore(path, _clock);
         await licences.EnsureCreatedAsync(default);
-        await EngineAsync();
 
         await settings.SetAsync("seconds", "12", default);
         Assert.Equal("12", await new SqliteSettingsStore(path).GetAsync("seconds", default));

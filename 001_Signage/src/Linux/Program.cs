@@ -1,19 +1,14 @@
-using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
-using Signage.Core;
 using Signage.Core.Identity;
 using Signage.Linux.Identity;
 using Signage.Linux.Kiosk;
 using Signage.Linux.Media;
 using Signage.Player;
-using Signage.Weather;
 
 namespace Signage.Linux;
 

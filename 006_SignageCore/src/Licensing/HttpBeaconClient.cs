@@ -1,16 +1,13 @@
 namespace Signage.Core.Licensing;
 
 /// <summary>
-/// Fetches the signed status beacon over HTTPS from the issuer's one beacon endpoint. The body is read
-/// up to <see cref="MaxBeaconBytes"/>; anything longer, and any failed request, throws.
+/// Fetches the signed status beacon over HTTPS from the issuer's one beacon endpoint; a failed
+/// request throws.
 /// </summary>
 public sealed class HttpBeaconClient : IBeaconClient
 {
     /// <summary>The issuer's beacon endpoint.</summary>
     public const string BeaconEndpoint = "https://licensing.vendor.example/v1/beacon";
-
-    /// <summary>The longest beacon body read.</summary>
-    public const int MaxBeaconBytes = 64 * 1024;
 
     private readonly HttpClient _http;
 
@@ -24,20 +21,8 @@ public sealed class HttpBeaconClient : IBeaconClient
     /// <inheritdoc />
     public async Task<string> FetchAsync(CancellationToken ct)
     {
-        using var response = await _http.GetAsync(BeaconEndpoint, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+        using var response = await _http.GetAsync(BeaconEndpoint, ct).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
-        await using var body = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-        var buffer = new byte[MaxBeaconBytes + 1];
-        var total = 0;
-        int read;
-        while (total < buffer.Length && (read = await body.ReadAsync(buffer.AsMemory(total), ct).ConfigureAwait(false)) > 0)
-        {
-            total += read;
-        }
-        if (total > MaxBeaconBytes)
-        {
-            throw new InvalidDataException("The beacon is larger than " + MaxBeaconBytes + " bytes.");
-        }
-        return System.Text.Encoding.UTF8.GetString(buffer, 0, total);
+        return await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
     }
 }

@@ -23,9 +23,6 @@ internal static class NativeMethods
     /// <summary>DWM attribute: dark title bar (Windows 10 20H1 and later).</summary>
     internal const int DwmUseImmersiveDarkMode = 20;
 
-    /// <summary>DWM attribute: window corner preference (Windows 11).</summary>
-    internal const int DwmWindowCornerPreference = 33;
-
     /// <summary>The standard-user privilege level for NetUserAdd.</summary>
     internal const uint UserPrivUser = 1;
 

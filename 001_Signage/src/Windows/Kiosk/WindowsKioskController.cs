@@ -1,4 +1,3 @@
-using System.Management;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -90,7 +89,7 @@ public sealed class WindowsKioskController : IWindowsKioskController, IDisposabl
             || edition.StartsWith("Education", StringComparison.OrdinalIgnoreCase)
             || edition.StartsWith("IoTEnterprise", StringComparison.OrdinalIgnoreCase);
         var pro = edition.StartsWith("Professional", StringComparison.OrdinalIgnoreCase);
-        return new KioskCapabilities(both, both || pro, ReadEditionName(key, ct));
+        return new KioskCapabilities(both, both || pro, key?.GetValue("ProductName") as string ?? "Unknown Windows edition");
     }, ct);
 
     /// <summary>
@@ -256,34 +255,5 @@ public sealed class WindowsKioskController : IWindowsKioskController, IDisposabl
         {
             window.Cursor = Cursors.None;
         }
-    }
-
-    /// <summary>
-    /// The edition's name from WMI, which names Windows 11 correctly where the registry's
-    /// ProductName still says Windows 10; the registry name when WMI cannot answer.
-    /// </summary>
-    private string ReadEditionName(RegistryKey? currentVersion, CancellationToken ct)
-    {
-        try
-        {
-            using var searcher = new ManagementObjectSearcher("SELECT Caption FROM Win32_OperatingSystem");
-            foreach (var os in searcher.Get())
-            {
-                using (os)
-                {
-                    ct.ThrowIfCancellationRequested();
-                    if (os["Caption"] is string caption && !string.IsNullOrWhiteSpace(caption))
-                    {
-                        return caption.Replace("Microsoft ", string.Empty, StringComparison.Ordinal).Trim();
-                    }
-                }
-            }
-        }
-        catch (ManagementException ex)
-        {
-            _log.Write("kiosk", "edition name from WMI failed: " + ex.Message);
-        }
-
-        return currentVersion?.GetValue("ProductName") as string ?? "Unknown Windows edition";
     }
 }
