@@ -66,12 +66,7 @@ public sealed class PlayerHost : IAsyncDisposable
         var settings = await _services.Settings.LoadAsync(ct).ConfigureAwait(false);
         Settings = settings;
 
-        // If any of these conditions fails, _weatherLocation stays null and StartWeatherLoop never
-        // starts the loop.
-        if (settings.WeatherEnabled && settings.WeatherZip is not null && _services.Locations is { } locations)
-        {
-            _weatherLocation = await locations.ResolveAsync(settings.WeatherZip, ct).ConfigureAwait(false);
-        }
+        _weatherLocation = await ResolveWeatherLocationAsync(ct).ConfigureAwait(false);
 
         // An existing enrollment is reused. Enrollment happens only when none is stored.
         var device = await _services.Identity.GetEnrollmentAsync(ct).ConfigureAwait(false)
@@ -145,9 +140,7 @@ public sealed class PlayerHost : IAsyncDisposable
             != (Settings.WeatherEnabled, Settings.WeatherZip, Settings.WeatherUnit))
         {
             await StopWeatherLoopAsync(ct).ConfigureAwait(false);
-            _weatherLocation = Settings.WeatherEnabled && Settings.WeatherZip is not null && _services.Locations is { } locations
-                ? await locations.ResolveAsync(Settings.WeatherZip, ct).ConfigureAwait(false)
-                : null;
+            _weatherLocation = await ResolveWeatherLocationAsync(ct).ConfigureAwait(false);
             (_weather, _weatherFetchedUtc, _weatherNotBeforeUtc) = (null, null, null);
             StartWeatherLoop(CancellationToken.None);
         }
@@ -261,6 +254,17 @@ public sealed class PlayerHost : IAsyncDisposable
         // Either the caller's token or StopAsync ends the loop. Passing None to Task.Run lets the
         // loop start and exit at its own check.
         _weatherLoop = Task.Run(() => WeatherLoopAsync(_weatherCts.Token), CancellationToken.None);
+    }
+
+    private async Task<ResolvedLocation?> ResolveWeatherLocationAsync(CancellationToken ct)
+    {
+        // If any of these conditions fails, the location is null and StartWeatherLoop never
+        // starts the loop.
+        if (Settings.WeatherEnabled && Settings.WeatherZip is not null && _services.Locations is { } locations)
+        {
+            return await locations.ResolveAsync(Settings.WeatherZip, ct).ConfigureAwait(false);
+        }
+        return null;
     }
 
     private async Task StopWeatherLoopAsync(CancellationToken ct)
