@@ -399,12 +399,14 @@ public partial class PlayerWindow : Window
         return fallback;
     }
 
-    /// <summary>Empties one layer's image and view.</summary>
+    /// <summary>Empties one layer's image and view, and frees the picture it held.</summary>
     private void ClearLayer(bool useLayerB)
     {
         Image image = useLayerB ? _imageB : _imageA;
         ContentControl view = useLayerB ? _contentB : _contentA;
+        var bitmap = image.Source as Bitmap;
         image.Source = null;
+        bitmap?.Dispose();
         view.Content = null;
     }
 
@@ -449,7 +451,8 @@ public partial class PlayerWindow : Window
 
         if (path is null)
         {
-            // The next slide has no picture, so any earlier preload is dropped rather than kept.
+            // The next slide has no picture, so any earlier preload is freed rather than kept.
+            _preloaded?.Dispose();
             _preloaded = null;
             _preloadedPath = null;
             return;
@@ -468,6 +471,8 @@ public partial class PlayerWindow : Window
                 // priority keeps this hand-over behind rendering work.
                 Dispatcher.UIThread.Post(() =>
                 {
+                    // A newer preload replaces an unused older one, which is freed.
+                    _preloaded?.Dispose();
                     _preloaded = task.Result;
                     _preloadedPath = path;
                 }, DispatcherPriority.Background);

@@ -245,6 +245,8 @@ public static class Program
                     CreateNoWindow = true,
                     RedirectStandardError = true,
                 });
+            // The error output is read to its end first, so chown never blocks on a full pipe.
+            chown?.StandardError.ReadToEnd();
             chown?.WaitForExit();
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException)

@@ -15,6 +15,10 @@ public sealed class SingleInstanceGuard : IDisposable
 {
     public const string DefaultLockPath = "/run/adaptive-solo/adaptive-solo.lock";
 
+    /// <summary>EWOULDBLOCK, which .NET gives as the IOException's HResult when another process
+    /// holds the lock.</summary>
+    private const int LockHeldErrno = 11;
+
     /// <summary>
     /// Holding this stream open is what holds the lock. It stays null whenever the lock was not
     /// won, and the lock lasts until Dispose or process exit.
@@ -80,13 +84,13 @@ public sealed class SingleInstanceGuard : IDisposable
             // as long as the single-instance rule should hold.
             return new SingleInstanceGuard(stream, SingleInstanceLockOutcome.Acquired, null);
         }
-        catch (IOException ex)
+        catch (IOException ex) when (ex.HResult == LockHeldErrno)
         {
             // Sharing violation — another process already holds the lock. This is the
             // normal path when a second instance tries to start.
             return new SingleInstanceGuard(null, SingleInstanceLockOutcome.HeldByAnotherInstance, ex);
         }
-        catch (UnauthorizedAccessException ex)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Operator config error (wrong dir, missing group membership, read-only fs).
             // Kept distinct from HeldByAnotherInstance so the caller can exit with a
@@ -101,14 +105,15 @@ public sealed class SingleInstanceGuard : IDisposable
     [UnsupportedOSPlatform("windows")]
     private static void TrySetOwnerReadWriteOnly(string path)
     {
-        // An IOException here is swallowed, so the lock stays held and the file keeps whatever
-        // permissions it already had.
+        // An IOException, or a lock file owned by another user, is swallowed here, so the lock
+        // stays held and the file keeps whatever permissions it already had.
         try
         {
             // 0o600 — only the path's owner (or root) can read the lock contents.
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
         catch (IOException) { }
+        catch (UnauthorizedAccessException) { }
     }
 
     /// <summary>

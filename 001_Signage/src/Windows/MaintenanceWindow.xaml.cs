@@ -92,9 +92,14 @@ public partial class MaintenanceWindow : Window
 
     private async void OnUnlock(object sender, RoutedEventArgs e)
     {
-        // The button stays disabled while a verification is pending, so a second click cannot
-        // submit the same PIN twice. The finally block turns it back on even when verification
-        // throws.
+        // The button stays disabled while a verification is pending, so a second click or Enter
+        // cannot submit the same PIN twice. The finally block turns it back on even when
+        // verification throws.
+        if (!UnlockButton.IsEnabled)
+        {
+            return;
+        }
+
         UnlockButton.IsEnabled = false;
         try
         {

@@ -178,8 +178,24 @@ public sealed class CngDeviceIdentity : IDeviceIdentity
 
     public static bool KeyExists()
     {
-        return CngKey.Exists(KeyName, new CngProvider(PlatformProviderName)) ||
+        return ExistsIn(new CngProvider(PlatformProviderName)) ||
                CngKey.Exists(KeyName, new CngProvider(SoftwareProviderName));
+    }
+
+    /// <summary>
+    /// Whether the key exists in <paramref name="provider"/>. A provider that cannot be opened,
+    /// such as the platform provider on a machine without a usable TPM, holds no key.
+    /// </summary>
+    private static bool ExistsIn(CngProvider provider)
+    {
+        try
+        {
+            return CngKey.Exists(KeyName, provider);
+        }
+        catch (CryptographicException)
+        {
+            return false;
+        }
     }
 
     private static CngKey OpenOrCreateKey(out bool tpmBacked)
@@ -187,7 +203,7 @@ public sealed class CngDeviceIdentity : IDeviceIdentity
         var platform = new CngProvider(PlatformProviderName);
         // The platform provider is checked first, so if the same name exists in both providers the
         // TPM key wins.
-        if (CngKey.Exists(KeyName, platform))
+        if (ExistsIn(platform))
         {
             tpmBacked = true;
             return CngKey.Open(KeyName, platform);
