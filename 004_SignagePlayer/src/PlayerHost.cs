@@ -337,9 +337,10 @@ public sealed class PlayerHost : IAsyncDisposable
                             _weatherNotBeforeUtc = fetch.NotBeforeUtc;
                         }
                     }
-                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    catch (Exception ex) when (!ct.IsCancellationRequested)
                     {
-                        // A failed fetch is logged and retried after the next poll interval.
+                        // A failed or timed-out fetch is logged and retried after the next poll
+                        // interval; only the loop's own token ends the loop.
                         _services.Log.Write("weather", ex.Message);
                     }
                 }

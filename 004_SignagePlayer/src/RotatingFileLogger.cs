@@ -29,8 +29,8 @@ public sealed class RotatingFileLogger : IDisposable
         // Below 1024 bytes a single timestamped line could exceed the cap and force a rotation on
         // nearly every write.
         ArgumentOutOfRangeException.ThrowIfLessThan(maxBytes, 1024L);
-        // With maxFiles of 1 the oldest slot is ".0", which is deleted and never written, so
-        // rotation keeps no backups.
+        // With maxFiles of 1 rotation deletes the active file instead of moving it, so no
+        // backups are kept.
         ArgumentOutOfRangeException.ThrowIfLessThan(maxFiles, 1);
         _path = Path.GetFullPath(path);
         _maxBytes = maxBytes;
@@ -130,7 +130,14 @@ public sealed class RotatingFileLogger : IDisposable
             }
         }
         // On a fresh start with a 1024-byte cap, a 1,000-byte file plus a 40-byte line becomes
-        // ".1", and the append creates a new active file.
-        File.Move(_path, _path + ".1", overwrite: true);
+        // ".1" (or is deleted when no backups are kept), and the append creates a new active file.
+        if (_maxFiles > 1)
+        {
+            File.Move(_path, _path + ".1", overwrite: true);
+        }
+        else
+        {
+            File.Delete(_path);
+        }
     }
 }

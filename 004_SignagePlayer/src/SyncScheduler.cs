@@ -173,7 +173,8 @@ public sealed class SyncScheduler : IAsyncDisposable
         // resets the streak to zero.
         if (run.Outcome == SyncRunOutcome.AuthoritativeListingFailed && run.AnyFolderRequiresSharingFix)
         {
-            _consecutiveSharingFixSignals++;
+            // A manual run and the loop's run can finish together, so the increment is atomic.
+            Interlocked.Increment(ref _consecutiveSharingFixSignals);
         }
         else
         {
