@@ -233,10 +233,15 @@ public sealed class PlayerServicesTests
         await using var rig = await Rig.OpenAsync();
         var identity = (SoftwareDeviceIdentity)rig.Services.Identity;
         var trial = await rig.Host.CompleteFirstSetupAsync(PlayerSettings.Default, Ct);
+        // Key requests that run while the device first enrolls all get the one enrolled key.
+        var publicKeys = Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(() => identity.GetPublicKeyBase64UrlAsync(Ct))));
         var device = await identity.EnrollAsync(Ct);
+        var publicKey = Assert.Single((await publicKeys).Distinct());
+        Assert.True(Base64Url.TryDecode(publicKey, out var subjectPublicKeyInfo));
+        Assert.Equal(device.DevicePublicKeyThumbprint, Base64Url.Encode(System.Security.Cryptography.SHA256.HashData(subjectPublicKeyInfo)));
 
         var code = await ActivationRequestText.BuildRequestCodeAsync(
-            identity, await identity.GetPublicKeyBase64UrlAsync(Ct), device, trial.State.TrialTokenId, Ct);
+            identity, publicKey, device, trial.State.TrialTokenId, Ct);
         var draft = ActivationRequestText.Create(code, "owner@shop.example", "ORD-7");
 
         Assert.True(ActivationRequestCodec.TryDecode(code, out var envelope));

@@ -19,6 +19,7 @@ public sealed class SoftwareDeviceIdentity : IDeviceIdentity
     private readonly IIdentityComponentSource _componentSource;
     private readonly IClock _clock;
     private readonly SemaphoreSlim _gate = new(1, 1);
+    private readonly SemaphoreSlim _keyGate = new(1, 1);
 
     /// <summary>Initializes a new <see cref="SoftwareDeviceIdentity" /> instance.</summary>
     /// <param name="privateKeyPath">The private key path.</param>
@@ -148,10 +149,12 @@ public sealed class SoftwareDeviceIdentity : IDeviceIdentity
 
     /// <summary>
     /// The caller owns the returned key and must dispose it. If the load or create fails, the key
-    /// is disposed here before the exception is rethrown.
+    /// is disposed here before the exception is rethrown. The key gate lets one call at a time
+    /// load or create, so concurrent first calls all get the one key that is written.
     /// </summary>
     private async Task<ECDsa> LoadOrCreateKeyAsync(CancellationToken ct)
     {
+        await _keyGate.WaitAsync(ct).ConfigureAwait(false);
         var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         try
         {
@@ -184,6 +187,10 @@ public sealed class SoftwareDeviceIdentity : IDeviceIdentity
         {
             key.Dispose();
             throw;
+        }
+        finally
+        {
+            _keyGate.Release();
         }
     }
 

@@ -61,6 +61,12 @@ public sealed class SyncEngine
         {
             return await RunCoreAsync(config, ct).ConfigureAwait(false);
         }
+        catch
+        {
+            // A cancelled or failed run can leave staged files behind; the next run clears them.
+            _orphansRecovered = false;
+            throw;
+        }
         finally
         {
             _gate.Release();
@@ -72,7 +78,7 @@ public sealed class SyncEngine
         var runId = NewRunId();
         var startedUtc = _clock.UtcNow;
 
-        // Leftover staged files from a previous, crashed run are garbage.
+        // Leftover staged files from a previous crashed, cancelled or failed run are garbage.
         if (!_orphansRecovered)
         {
             await _staging.RecoverOrphansAsync(ct).ConfigureAwait(false);
@@ -298,10 +304,14 @@ public sealed class SyncEngine
             {
                 await _staging.DiscardAsync(promotion.Staged, ct).ConfigureAwait(false);
             }
+            foreach (var item in newlySkippedUnrecognized)
+            {
+                budgetMessage += $" '{item.Name}' in the shared folder was not a recognized image or a license file and was not synced.";
+            }
             return await FinishAsync(
                 new SyncRunResult(
                     runId, startedUtc, _clock.UtcNow, SyncRunOutcome.PartialFailure,
-                    0, 0, 0, budgetMessage, false),
+                    0, 0, 0, budgetMessage, sharingFixNeeded),
                 ct).ConfigureAwait(false);
         }
 
