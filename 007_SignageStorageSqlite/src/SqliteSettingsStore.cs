@@ -134,10 +134,19 @@ public sealed class SqliteSettingsStore : ISettingsKeyValueStore
     private async Task<SqliteConnection> OpenAsync(CancellationToken ct)
     {
         var conn = new SqliteConnection(_connectionString);
-        await conn.OpenAsync(ct).ConfigureAwait(false);
-        await using SqliteCommand pragma = conn.CreateCommand();
-        pragma.CommandText = "PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON;";
-        await pragma.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
-        return conn;
+        try
+        {
+            await conn.OpenAsync(ct).ConfigureAwait(false);
+            await using SqliteCommand pragma = conn.CreateCommand();
+            pragma.CommandText = "PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON;";
+            await pragma.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+            return conn;
+        }
+        catch
+        {
+            // A connection that failed to open or configure is not handed out, so it is closed here.
+            await conn.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
     }
 }
