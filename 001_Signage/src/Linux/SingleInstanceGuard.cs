@@ -59,6 +59,7 @@ public sealed class SingleInstanceGuard : IDisposable
     public static SingleInstanceGuard TryAcquire(string? lockPath = null)
     {
         var path = lockPath ?? DefaultLockPath;
+        FileStream? stream = null;
         try
         {
             // A bare file name has no directory part, so nothing is created and the path resolves
@@ -70,7 +71,7 @@ public sealed class SingleInstanceGuard : IDisposable
             // Open with exclusive share — this is the actual lock. The .NET wrapper
             // over flock(2) is satisfied by holding a FileStream with FileShare.None;
             // when the process exits the OS closes the descriptor and releases it.
-            var stream = new FileStream(
+            stream = new FileStream(
                 path,
                 FileMode.OpenOrCreate,
                 FileAccess.ReadWrite,
@@ -92,6 +93,9 @@ public sealed class SingleInstanceGuard : IDisposable
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
+            // A stream opened before the failure, such as when the lock file's mode cannot be
+            // changed, is closed, so no lock stays held behind a failed guard.
+            stream?.Dispose();
             // Operator config error (wrong dir, missing group membership, read-only fs).
             // Kept distinct from HeldByAnotherInstance so the caller can exit with a
             // diagnosable code rather than silently running a second instance.
@@ -105,15 +109,14 @@ public sealed class SingleInstanceGuard : IDisposable
     [UnsupportedOSPlatform("windows")]
     private static void TrySetOwnerReadWriteOnly(string path)
     {
-        // An IOException, or a lock file owned by another user, is swallowed here, so the lock
-        // stays held and the file keeps whatever permissions it already had.
+        // An IOException here is swallowed, so the lock stays held and the file keeps whatever
+        // permissions it already had.
         try
         {
             // 0o600 — only the path's owner (or root) can read the lock contents.
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
         catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
     }
 
     /// <summary>
