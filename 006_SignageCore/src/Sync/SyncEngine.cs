@@ -306,7 +306,7 @@ public sealed class SyncEngine
             }
             foreach (var item in newlySkippedUnrecognized)
             {
-                budgetMessage += $" '{item.Name}' in the shared folder was not a recognized image or a license file and was not synced.";
+                budgetMessage += " " + UnrecognizedMessage(item);
             }
             return await FinishAsync(
                 new SyncRunResult(
@@ -371,7 +371,7 @@ public sealed class SyncEngine
         }
         foreach (var item in newlySkippedUnrecognized)
         {
-            messages.Add($"'{item.Name}' in the shared folder was not a recognized image or a license file and was not synced.");
+            messages.Add(UnrecognizedMessage(item));
         }
 
         return await FinishAsync(
@@ -491,6 +491,10 @@ public sealed class SyncEngine
 
     private static string UnrecognizedReportKey(CloudFolderRef folder, RemoteMediaItem item)
         => $"{(int)folder.Provider}|{folder.StableFolderId}|{item.ProviderId}|{item.RevisionMarker}";
+
+    /// <summary>The note for a newly seen file that is neither a picture nor the licence file.</summary>
+    private static string UnrecognizedMessage(RemoteMediaItem item)
+        => $"'{item.Name}' in the shared folder was not a recognized image or a license file and was not synced.";
 
     private static PlaylistEntry ToEntry(MediaAsset asset, int sortOrder)
         => new(asset.AssetId, sortOrder, asset.Source, asset.ProviderId);
