@@ -44,7 +44,7 @@ public static class Program
             case SingleInstanceLockOutcome.HeldByAnotherInstance:
                 Console.Error.WriteLine(
                     "Adaptive Solo is already running on this machine (lock held at "
-                    + "/run/adaptive-solo/adaptive-solo.lock"
+                    + SingleInstanceGuard.DefaultLockPath
                     + "); exiting rather than fighting the running instance for the display.");
                 return 3;
 
@@ -86,7 +86,7 @@ public static class Program
                     // Terms, setup and player windows are chained in that order, each created only
                     // when the previous one finishes, so no later window exists until it is
                     // needed.
-                    var needsTerms = termsStore.Decide("2026-10-13") == TermsDecision.MustShow;
+                    var needsTerms = termsStore.Decide(TermsOfUse.TermsVersion) == TermsDecision.MustShow;
                     App.MainWindowFactory = () => needsTerms
                         ? CreateTermsWindow(termsStore, capturedServices, () => needsSetup
                             ? CreateSetupWindow(capturedServices, capturedHost, capturedKiosk, settings)
@@ -154,10 +154,10 @@ public static class Program
             store.RecordAcceptance(
                 DateTimeOffset.UtcNow,
                 TermsGate.CurrentAppVersion(),
-                "2026-10-13");
+                TermsOfUse.TermsVersion);
             services.Log.Write(
                 "linux-shell",
-                "terms of use accepted (version 2026-10-13).");
+                $"terms of use accepted (version {TermsOfUse.TermsVersion}).");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
