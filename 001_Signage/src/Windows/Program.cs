@@ -239,7 +239,7 @@ public partial class App : Application
                 () => new TermsWindow().ShowDialog() == true,
                 () => DateTimeOffset.UtcNow,
                 TermsGate.CurrentAppVersion(),
-                "2026-10-13");
+                TermsOfUse.TermsVersion);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -71,7 +71,7 @@ public static class DeviceHelperEntryPoint
         var plan = DedicatedDevicePlan.FromJson(System.IO.File.ReadAllText(planPath));
         // A plan that fails to parse also lands here, since a null plan's Version is null rather
         // than 1.
-        if (plan?.Version != 1)
+        if (plan?.Version != DedicatedDevicePlan.CurrentVersion)
         {
             log.Write("device", "the plan file could not be read.");
             return 2;
@@ -115,7 +115,7 @@ public static class DeviceHelperEntryPoint
 
         // --quiet is for callers that cannot show a screen, so the rollback runs
         // without asking.
-        if (S.Has(args, "--quiet"))
+        if (S.Has(args, S.Quiet))
         {
             var configurator = new DeviceConfigurator(log);
             // Running the rollback on the thread pool keeps its continuations off this thread,
