@@ -45,7 +45,7 @@ public partial class PlayerWindow : Window
         _services = services;
         InitializeComponent();
         CommandBindings.Add(new CommandBinding(_maintenanceCommand, OnMaintenanceRequested));
-        if (new KeyGestureConverter().ConvertFromInvariantString("Ctrl+Alt+S") is KeyGesture gesture)
+        if (new KeyGestureConverter().ConvertFromInvariantString(MaintenanceAccess.HotkeyGesture) is KeyGesture gesture)
         {
             InputBindings.Add(new KeyBinding(_maintenanceCommand, gesture));
         }
@@ -103,9 +103,9 @@ public partial class PlayerWindow : Window
     {
         base.OnSourceInitialized(e);
         // Re-apply the full-screen placement whenever the display configuration changes.
-        if (PresentationSource.FromVisual(this) is HwndSource kioskHwndSource)
+        if (PresentationSource.FromVisual(this) is HwndSource hwndSource)
         {
-            kioskHwndSource.AddHook(OnWindowMessage);
+            hwndSource.AddHook(OnWindowMessage);
         }
     }
 
@@ -284,19 +284,19 @@ public partial class PlayerWindow : Window
 
         switch (slide)
         {
-            case SlideDescriptor.Image usableMedia:
+            case SlideDescriptor.Image picture:
                 // A null result from both the preload slot and the direct load collapses the image
                 // and shows the fallback text, so a missing file never renders as plain black.
-                image.Source = TakePreloaded(usableMedia.AssetPath) ?? SlideImageLoader.TryLoad(usableMedia.AssetPath);
+                image.Source = TakePreloaded(picture.AssetPath) ?? SlideImageLoader.TryLoad(picture.AssetPath);
                 image.Visibility = image.Source == null ? Visibility.Collapsed : Visibility.Visible;
-                content.Content = image.Source == null ? BuildFallback("no usable media") : null;
+                content.Content = image.Source == null ? BuildFallback(SlideScheduler.NoUsableMediaReason) : null;
                 break;
             case SlideDescriptor.Seed seed:
                 // The built-in seed pictures render through this layer's image path.
                 string seedPath = SeedSlideshow.PathFor(seed.Picture, ActualWidth, ActualHeight);
                 image.Source = TakePreloaded(seedPath) ?? SlideImageLoader.TryLoad(seedPath);
                 image.Visibility = image.Source == null ? Visibility.Collapsed : Visibility.Visible;
-                content.Content = image.Source == null ? BuildFallback("no usable media") : null;
+                content.Content = image.Source == null ? BuildFallback(SlideScheduler.NoUsableMediaReason) : null;
                 break;
             case SlideDescriptor.Weather weather:
                 image.Source = null;
@@ -326,7 +326,7 @@ public partial class PlayerWindow : Window
                 image.Visibility = Visibility.Collapsed;
                 // Only a Fallback slide supplies its own reason. Any other unhandled kind uses the
                 // generic text.
-                content.Content = BuildFallback(slide is SlideDescriptor.Fallback fallback ? fallback.Reason : "no usable media");
+                content.Content = BuildFallback(slide is SlideDescriptor.Fallback fallback ? fallback.Reason : SlideScheduler.NoUsableMediaReason);
                 break;
         }
     }
