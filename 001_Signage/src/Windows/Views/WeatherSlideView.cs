@@ -5,6 +5,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using Signage.Core.Constants;
 using Signage.Core.Models;
 
 namespace Signage.Windows.Views;
@@ -92,7 +93,7 @@ public partial class WeatherSlideView
         var today = DateOnly.FromDateTime(DateTime.Now);
         // Seven is only a capacity hint; any number of days works, and an empty Days gives an
         // empty list.
-        var lines = new List<WeatherDayLine>(7);
+        var lines = new List<WeatherDayLine>(SignageLimits.WeatherForecastDays);
         lines.AddRange(System.Linq.Enumerable.Select(
             snapshot.Days,
             day => ToLine(day, snapshot.Unit, today, host)));
