@@ -422,10 +422,9 @@ public partial class MaintenanceWindow : Window
         var url = _host.Settings.MaintenanceBuyUrlOrDefault;
         try
         {
-            var psi = new ProcessStartInfo(url) { UseShellExecute = true };
             // Shell execution opens the URL in the default browser. The returned process handle is
             // released at once because nothing waits on it.
-            Process.Start(psi)?.Dispose();
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
             MaintenanceStatus.Text = "The buy page was opened in your browser.";
         }
         catch (Exception ex)

@@ -128,14 +128,14 @@ public partial class DedicatedDeviceStep : UserControl
 
         // The process path itself, never a hard-coded install directory. This is the player's
         // own executable because the PC boots straight into the player.
-        string? daemon = Environment.ProcessPath;
+        string? executablePath = Environment.ProcessPath;
 
         var plan = new DedicatedDevicePlan(
             SelectedMode,
             AccountNameBox.Text?.Trim(),
             CreateAccountBox.IsChecked == true,
             DevicePowerOptions.AlwaysOn,
-            daemon ?? string.Empty,
+            executablePath ?? string.Empty,
             "AdaptiveSolo Player");
 
         // Validate BEFORE asking for confirmation, so a bad input never triggers a
