@@ -3,7 +3,7 @@ namespace Signage.Weather;
 /// <summary>
 /// One period of an NWS forecast (api.weather.gov/gridpoints/.../forecast, GeoJSON): a
 /// day or night with its wording. Temperature and precipitation chance are null when
-/// the source omitted them (never-guess); wind follows NWS's own text (direction +
+/// the source omitted them; wind follows NWS's own text (direction +
 /// speed); the icon is NWS's own URL, carried as given for the fold to turn into its
 /// condition key.
 /// </summary>

@@ -12,23 +12,23 @@ namespace Signage.Weather;
 /// NWS is a two-step lookup:
 ///   1. GET /points/{lat},{lon}        → its <c>forecast</c> property is a FULL URL
 ///      (e.g. .../gridpoints/CHS/33,60/forecast) — the grid path is not derivable
-///      from the coordinates (contract §15.7).
+///      from the coordinates.
 ///   2. GET that URL                    → 12-hour periods; fold to daily.
 ///
-/// Identifying User-Agent carrying contact, never a numeric device ID (contract §19.1).
+/// Identifying User-Agent carrying contact, never a numeric device ID.
 /// </summary>
 public sealed class NwsWeatherProvider : IWeatherProvider
 {
-    /// <summary>Identifying contact User-Agent (contract §19.1). Never a numeric device ID.</summary>
+    /// <summary>Identifying contact User-Agent. Never a numeric device ID.</summary>
     public const string UserAgentValue = "ObraNia-Signage/0.1 (support@signage.example)";
 
-    /// <summary>Source attribution carried on every snapshot (contract §15.7).</summary>
+    /// <summary>Source attribution carried on every snapshot.</summary>
     public const string SourceAttribution = "National Weather Service (api.weather.gov)";
 
-    /// <summary>API root host (contract §15.7).</summary>
+    /// <summary>API root host.</summary>
     public const string ApiRoot = "https://api.weather.gov";
 
-    /// <summary>Default per-request timeout — bounds how long a slow/hung call can hold open (§8.4).</summary>
+    /// <summary>Default per-request timeout — bounds how long a slow/hung call can hold open.</summary>
     public static readonly TimeSpan DefaultRequestTimeout = TimeSpan.FromSeconds(15);
 
     /// <summary>Cap on how long a single provider-requested backoff may wait. Bounds the blocking delay.</summary>
@@ -141,7 +141,7 @@ public sealed class NwsWeatherProvider : IWeatherProvider
 
     /// <summary>
     /// GET with the app User-Agent, bounded retries with backoff on transient failures, honouring
-    /// Retry-After where present (contract §17). A <c>null</c> result means no usable body.
+    /// Retry-After where present. A <c>null</c> result means no usable body.
     /// </summary>
     private async Task<HttpFetch?> FetchAsync(string url, CancellationToken ct)
     {
@@ -155,7 +155,7 @@ public sealed class NwsWeatherProvider : IWeatherProvider
                 request.Headers.TryAddWithoutValidation("Accept", "application/geo+json");
 
                 // Per-request timeout bounds a slow/hung NWS call so a user request never waits
-                // an unbounded time (contract §8.4).
+                // an unbounded time.
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 timeout.CancelAfter(_requestTimeout);
 

@@ -3,7 +3,7 @@ using Signage.Core.Models;
 namespace Signage.Weather;
 
 /// <summary>
-/// Conversion between °F and °C for the temperature-unit setting (contract §9.3, §13.5).
+/// Conversion between °F and °C for the temperature-unit setting.
 /// °C = (°F - 32) × 5⁄9 and °F = °C × 9⁄5 + 32, both rounded half-away-from-zero to whole
 /// degrees.
 /// </summary>

@@ -4,14 +4,14 @@ using Signage.Core.Models;
 
 namespace Signage.Weather;
 
-/// <summary>One row of the bundled gazetteer (contract §15.1) — zip, city, state, coordinates.</summary>
+/// <summary>One row of the bundled gazetteer — zip, city, state, coordinates.</summary>
 public sealed record UsPlaceRow(string Zip, string City, string State, double Latitude, double Longitude);
 
 /// <summary>
 /// US ZIP/city → coordinates against the bundled offline gazetteer
-/// (zip,city,state,latitude,longitude; contract §15.1). Matching is offline, exact, and
+/// (zip,city,state,latitude,longitude). Matching is offline, exact, and
 /// case-insensitive with no fuzzy or partial matches: a 5-digit zip, "City, ST", or a bare
-/// city name (contract §4.2).
+/// city name.
 /// </summary>
 public sealed class UsZipCityLocationResolver : ILocationCandidateResolver
 {
@@ -78,7 +78,7 @@ public sealed class UsZipCityLocationResolver : ILocationCandidateResolver
     }
 
     /// <inheritdoc />
-    /// <remarks>All matches, distinct and alphabetical by state then city per contract §4.2; each flags <c>WasAmbiguous</c> when more than one matched.</remarks>
+    /// <remarks>All matches, distinct and alphabetical by state then city; each flags <c>WasAmbiguous</c> when more than one matched.</remarks>
     public Task<IReadOnlyList<ResolvedLocation>> ResolveCandidatesAsync(string zipOrCityInput, CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
@@ -90,7 +90,7 @@ public sealed class UsZipCityLocationResolver : ILocationCandidateResolver
         return Task.FromResult<IReadOnlyList<ResolvedLocation>>(candidates.AsReadOnly());
     }
 
-    /// <summary>Exact, case-insensitive match against the in-memory gazetteer; blank input matches nothing (contract §4.2).</summary>
+    /// <summary>Exact, case-insensitive match against the in-memory gazetteer; blank input matches nothing.</summary>
     private List<UsPlaceRow> Match(string? input)
     {
         string? query = input?.Trim();
@@ -100,7 +100,7 @@ public sealed class UsZipCityLocationResolver : ILocationCandidateResolver
         }
 
         // Five ASCII digits is a ZIP: exact zip match only. There is no partial or fuzzy
-        // matching anywhere (contract §4.2, §15.1).
+        // matching anywhere.
         if (query.Length == 5 && query.All(char.IsAsciiDigit))
         {
             // A five-digit query is tried only as a ZIP, never as a city name. One ZIP can still
