@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using Signage.Core.Constants;
 using Signage.Core.Models;
 
 namespace Signage.Weather;
@@ -15,7 +16,7 @@ namespace Signage.Weather;
 public static class NwsForecastFolding
 {
     // The days carried out to the widget; more source days than this are trimmed.
-    public static IReadOnlyList<DailyForecast> Fold(IReadOnlyList<NwsPeriod> periods, TemperatureUnit unit, int days = 7)
+    public static IReadOnlyList<DailyForecast> Fold(IReadOnlyList<NwsPeriod> periods, TemperatureUnit unit, int days = SignageLimits.WeatherForecastDays)
     {
         ArgumentNullException.ThrowIfNull(periods);
         if (periods.Count == 0 || days <= 0)

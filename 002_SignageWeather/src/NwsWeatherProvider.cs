@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text.Json;
+using Signage.Core.Constants;
 using Signage.Core.Contracts;
 using Signage.Core.Models;
 
@@ -128,7 +129,7 @@ public sealed class NwsWeatherProvider : IWeatherProvider
         // An empty period list yields no snapshot rather than one with zero days.
         if (periods.Count == 0) return null;
 
-        IReadOnlyList<DailyForecast> days = NwsForecastFolding.Fold(periods, unit, 7);
+        IReadOnlyList<DailyForecast> days = NwsForecastFolding.Fold(periods, unit, SignageLimits.WeatherForecastDays);
         WeatherSnapshot snapshot = new(
             location,
             unit,
