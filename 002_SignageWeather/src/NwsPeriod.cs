@@ -8,7 +8,7 @@ namespace Signage.Weather;
 /// condition key.
 /// </summary>
 public sealed record NwsPeriod(
-    string Name,
+    string? Name,
     DateTimeOffset StartTime,
     DateTimeOffset EndTime,
     bool IsDaytime,

@@ -86,7 +86,7 @@ public sealed class NwsWeatherProvider : IWeatherProvider
         HttpFetch? pointsFetch = await FetchAsync(pointsUrl, ct).ConfigureAwait(false);
         if (pointsFetch is null) return null;
 
-        string forecastUrl;
+        string? forecastUrl;
         try
         {
             // A JSON error in the points body means no forecast URL, so the call returns null
