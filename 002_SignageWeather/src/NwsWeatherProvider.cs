@@ -148,7 +148,7 @@ public sealed class NwsWeatherProvider : IWeatherProvider
     {
         for (int attempt = 1; attempt <= MaxAttempts; attempt++)
         {
-            TimeSpan? retryAfter;
+            TimeSpan retryAfter;
             try
             {
                 using var request = new HttpRequestMessage(HttpMethod.Get, url);
@@ -211,7 +211,7 @@ public sealed class NwsWeatherProvider : IWeatherProvider
                 // The wait observes only the caller's token. When the caller cancels, the default
                 // delay throws OperationCanceledException, and that propagates out instead of
                 // becoming a null result.
-                await _delay(retryAfter.Value, ct).ConfigureAwait(false);
+                await _delay(retryAfter, ct).ConfigureAwait(false);
             }
         }
 
