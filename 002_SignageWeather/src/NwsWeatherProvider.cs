@@ -258,8 +258,8 @@ public sealed class NwsWeatherProvider : IWeatherProvider
         {
             // The cache bound is measured from the server's Date header. For example, Date
             // 12:00:00 with max-age=300 gives 12:05:00.
-            DateTimeOffset requestTime = response.Headers.Date ?? _clock.UtcNow;
-            return requestTime + maxAge;
+            DateTimeOffset responseDate = response.Headers.Date ?? _clock.UtcNow;
+            return responseDate + maxAge;
         }
 
         // This is also reached when no-store or no-cache is set, or when max-age is zero; Expires
