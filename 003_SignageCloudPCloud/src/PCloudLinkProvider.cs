@@ -9,7 +9,7 @@ namespace Signage.Cloud.PCloud;
 
 /// <summary>
 /// pCloud provider for a shared link. Unlike Google Drive this needs no
-/// account and no token: <c>listfolder</c> and <c>getfilelink</c> are keyed by the share
+/// account and no token: <c>showpublink</c> and <c>getpublinkdownload</c> are keyed by the share
 /// <c>code</c> and run anonymously against the provider's regional endpoint.
 /// </summary>
 public sealed class PCloudLinkProvider : ICloudFolderProvider, IDisposable
