@@ -1,4 +1,5 @@
 using System.Net.Http;
+using Signage.Core.Constants;
 using Signage.Core.Models;
 
 namespace Signage.Cloud.PCloud;
@@ -82,8 +83,7 @@ public sealed class PCloudFileDownloader
             Directory.CreateDirectory(directory);
         }
 
-        // 26214400 bytes is 25 × 1024 × 1024, or 25 MiB.
-        long cap = 26214400;
+        long cap = SignageLimits.MaxFileBytes;
         // The declared length is checked first so an oversized file is refused before any bytes
         // are read. A missing length is still caught by the running count below.
         if (response.Content.Headers.ContentLength is { } declared && declared > cap)

@@ -91,7 +91,7 @@ public sealed class PCloudLinkProvider : ICloudFolderProvider, IDisposable
         {
             var listing = await _api.ListFolderAsync(LocatorFor(folder), ct).ConfigureAwait(false);
             if (!listing.IsComplete)
-                return Incomplete(folder, listing.FailureMessage ?? "This pCloud link is no longer shared.");
+                return Incomplete(folder, listing.FailureMessage ?? PCloudApiClient.LinkNoLongerSharedMessage);
             // A failed listing returns early above, so the region from the last good listing is
             // kept for downloads.
             _lastGoodRegion = listing.WorkingRegion;

@@ -102,6 +102,6 @@ public static class UrlRedaction
         Uri.TryCreate(url, UriKind.Absolute, out var uri) ? Redact(uri) : "(unparsable url)";
 
     private static bool IsApiHost(Uri uri) =>
-        string.Equals(uri.Host, "api.pcloud.com", StringComparison.OrdinalIgnoreCase)
-        || string.Equals(uri.Host, "eapi.pcloud.com", StringComparison.OrdinalIgnoreCase);
+        string.Equals(uri.Host, PCloudHosts.UnitedStatesApiHost, StringComparison.OrdinalIgnoreCase)
+        || string.Equals(uri.Host, PCloudHosts.EuropeApiHost, StringComparison.OrdinalIgnoreCase);
 }
