@@ -75,7 +75,7 @@ public sealed class PCloudApiClient
     {
         ArgumentNullException.ThrowIfNull(locator);
 
-        string? firstError = null;
+        string? lastError = null;
         // Both regions run at most once each, so one unknown code costs two requests at most.
         foreach (var region in RegionOrder(locator.PreferredRegion))
         {
@@ -87,7 +87,7 @@ public sealed class PCloudApiClient
 
             // Overwritten on each pass, so after an unknown-code retry the second region's answer
             // is the one reported.
-            firstError = attempt.FailureMessage;
+            lastError = attempt.FailureMessage;
             if (!attempt.TryOtherRegion)
             {
                 break;
@@ -97,7 +97,7 @@ public sealed class PCloudApiClient
         // Reached only when no region produced a listing; the fallback text covers a loop that
         // ended without recording any message.
         return new PCloudFolderListing(Array.Empty<RemoteMediaItem>(), false,
-            firstError ?? LinkNoLongerSharedMessage, null);
+            lastError ?? LinkNoLongerSharedMessage, null);
     }
 
     /// <summary>
