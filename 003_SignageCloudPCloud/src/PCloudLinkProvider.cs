@@ -65,7 +65,7 @@ public sealed class PCloudLinkProvider : ICloudFolderProvider, IDisposable
         if (PCloudUrlParser.IsDirectFileLink(rawUrl))
         {
             LastFailureMessage = "That looks like a direct pCloud file link. Paste the shared-folder link instead - the one that opens a folder listing (.../publink/show?code=...).";
-            _diagnostics?.Invoke("That looks like a direct pCloud file link. Paste the shared-folder link instead - the one that opens a folder listing (.../publink/show?code=...).");
+            _diagnostics?.Invoke(LastFailureMessage);
             return Task.FromResult<CloudFolderRef?>(null);
         }
         var locator = PCloudUrlParser.TryParse(rawUrl);
