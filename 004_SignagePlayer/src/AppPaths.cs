@@ -4,7 +4,7 @@ namespace Signage.Player;
 
 /// <summary>
 /// Per-user product locations, defaulting to
-/// <c>%LOCALAPPDATA%\AdaptiveSolo</c> (FR-2, SRD/SDD §18.5): the
+/// <c>%LOCALAPPDATA%\AdaptiveSolo</c>: the
 /// install-and-run path is `%LOCALAPPDATA%` by design — never the install
 /// folder, which a non-admin user may not be able to create —
 /// while the device key, provider configs, database and caches all live
@@ -47,21 +47,21 @@ public sealed record AppPaths(
     /// </summary>
     public string DeviceKeyPath => Path.Combine(Root, "db", "device.key");
 
-    /// <summary>Add-on US ZIP → lat/lon table (GeoNames, SRD G-14).</summary>
+    /// <summary>Add-on US ZIP → lat/lon table (GeoNames).</summary>
     public string GazetteerPath => Path.Combine(DataRoot, "geonames", "us_zip_gazetteer.csv");
 
-    /// <summary>First-run recovery marker written only by reinstall/uninstall (§19.7.4).</summary>
+    /// <summary>First-run recovery marker written only by reinstall/uninstall.</summary>
     public string RecoveryFilePath => Path.Combine(Root, "recovery.aipsreset");
 
     /// <summary>
     /// Creates the writable product folders and proves each is actually
     /// writable (probe + delete), since the per-user location is the one
-    /// promise of the install-and-run path (FR-1, FR-2). A folder that
+    /// promise of the install-and-run path. A folder that
     /// cannot be created or written raises one plain-English
     /// <see cref="AppPathsException"/> that names the path and tells the
-    /// owner what to do — never a raw Windows exception (R4, FR-34). Being
+    /// owner what to do — never a raw Windows exception. Being
     /// invoked at the start of startup, it runs before, and independent of,
-    /// the database (the GateOpening log sink too).
+    /// the database (the log sink too).
     /// </summary>
     public AppPaths EnsureCreated()
     {

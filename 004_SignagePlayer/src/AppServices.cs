@@ -14,12 +14,11 @@ namespace Signage.Player;
 
 /// <summary>
 /// Composition root: assembles the player's services from configuration and safe-default
-/// fallbacks, so the display host never runs without storage, staging, settings and a logger
-/// (specification 9.1 step 5).
+/// fallbacks, so the display host never runs without storage, staging, settings and a logger.
 /// </summary>
 public sealed class AppServices : IAsyncDisposable
 {
-    /// <summary>Opens the player outbound handler: no redirects, full decompression (spec 5.3.8).</summary>
+    /// <summary>Opens the player outbound handler: no redirects, full decompression.</summary>
     public static SocketsHttpHandler CreateProviderHandler() => new()
     {
         AllowAutoRedirect = false,
@@ -37,7 +36,7 @@ public sealed class AppServices : IAsyncDisposable
 
     /// <summary>
     /// Cloud-provider factories. Each receives a client and an app diagnostic sink, and returns
-    /// the registration wired to the provider's failure telemetry (spec 5.3).
+    /// the registration wired to the provider's failure telemetry.
     /// </summary>
     public static IList<CloudProviderFactory> ProviderFactories { get; } =
     [
@@ -122,7 +121,7 @@ public sealed class AppServices : IAsyncDisposable
 
     /// <summary>
     /// Cloud-provider registrations with close-time failure telemetry and app-diagnostic
-    /// logging (spec 5.3, 9.5).
+    /// logging.
     /// </summary>
     public IReadOnlyList<CloudProviderRegistration> Registrations { get; }
 
@@ -130,23 +129,23 @@ public sealed class AppServices : IAsyncDisposable
 
     /// <summary>
     /// The player's signed-license file handler: validates and installs license files
-    /// (spec 7.2), through the deployment's issuer gate.
+    /// through the deployment's issuer gate.
     /// </summary>
     public LicenseFileHandler LicenseFiles { get; }
 
     /// <summary>
-    /// The deployment's license gate (spec 7.2); the same gate the license-file handler
+    /// The deployment's license gate; the same gate the license-file handler
     /// and trial policy use.
     /// </summary>
     public ILicenseVerifier LicenseVerifier { get; }
 
     /// <summary>
-    /// The trial policy (spec 7.2, 11).
+    /// The trial policy.
     /// </summary>
     public TrialPolicy Trial { get; }
 
     /// <summary>
-    /// The optional licensing beacon (spec 7.2).
+    /// The optional licensing beacon.
     /// </summary>
     public BeaconChecker Beacon { get; }
 
@@ -162,7 +161,7 @@ public sealed class AppServices : IAsyncDisposable
 
     /// <summary>
     /// Builds player services: an explicit configured cache root (default under the app-owned
-    /// root per spec 8.6), local Sqlite/file storage, the supplied media validator, file-system
+    /// root), local Sqlite/file storage, the supplied media validator, file-system
     /// staging, licensing, and the cloud-provider registry.
     /// </summary>
     public static async Task<AppServices> CreateAsync(
@@ -170,8 +169,7 @@ public sealed class AppServices : IAsyncDisposable
         IClock clock,
         IDeviceIdentity identity,
         IMediaValidator validator,
-        // A factory, one client per provider, so no single client is shared across providers
-        // (spec 5.3).
+        // A factory, one client per provider, so no single client is shared across providers.
         Func<HttpClient> http,
         TrustedIssuerKeys? issuerKeys = null,
         CancellationToken ct = default,
@@ -185,8 +183,7 @@ public sealed class AppServices : IAsyncDisposable
 
         paths.EnsureCreated();
 
-        // Step 1 of the runtime sequence (spec 9.1): startup failures append to the local log
-        // rather than a console sink (spec 9.5).
+        // Startup failures append to the local log rather than a console sink.
         var log = new RotatingFileLogger(Path.Combine(paths.LogRoot, "player.log"), now: () => clock.UtcNow);
         // Collects everything BuildAsync opens, so the catch below can release it when composition
         // throws partway.
@@ -248,7 +245,7 @@ public sealed class AppServices : IAsyncDisposable
 
         var staging = new FileSystemStagingArea(cacheRoot);
 
-        // The player verifies the production issuer key by default (spec 5.2 step 4) unless
+        // The player verifies the production issuer key by default unless
         // the caller supplies its own issuer keys. Key selection happens before any client
         // construction.
         TrustedIssuerKeys issuerBundle;
@@ -319,7 +316,7 @@ public sealed class AppServices : IAsyncDisposable
             locations = await UsZipCityLocationResolver.LoadAsync(
                 paths.GazetteerPath, "GeoNames.org (CC BY 4.0)", ct).ConfigureAwait(false);
 
-            // The weather client is player-created (spec 5.3.8).
+            // The weather client is player-created.
             var weatherHttp = http();
             weather = new NwsWeatherProvider(weatherHttp, clock);
             // Registered only after the provider is built; if the constructor throws, this client
@@ -336,7 +333,7 @@ public sealed class AppServices : IAsyncDisposable
             paths, clock, identity, validator, playlistStore, licenseStore, settings, staging, registrations, sync, licenseFiles, verifier, trial, weather, locations, maintenance, log, beacon);
 
         // The locally created clients, keys and providers remain owned by the services and
-        // release at service disposal (spec 9.3).
+        // release at service disposal.
         services._disposables.AddRange(disposables);
 
         return services;
@@ -344,7 +341,7 @@ public sealed class AppServices : IAsyncDisposable
 
     /// <summary>
     /// Resolves the configured source URLs into a source configuration using the registered
-    /// providers (spec 10.8): each URL goes to the first provider that resolves it; URLs no
+    /// providers: each URL goes to the first provider that resolves it; URLs no
     /// provider resolves are skipped.
     /// </summary>
     public async Task<SignageSourceConfig> BuildSourceConfigAsync(PlayerSettings settings, CancellationToken ct)
@@ -373,7 +370,7 @@ public sealed class AppServices : IAsyncDisposable
 
     /// <summary>
     /// Composes every registered provider's close-time failure message into one diagnostic
-    /// string (spec 5.3.3). <see langword="null"/> when no provider reported a failure.
+    /// string. <see langword="null"/> when no provider reported a failure.
     /// </summary>
     public string? CollectProviderFailureMessage()
     {

@@ -2,7 +2,7 @@ namespace Signage.Player;
 
 /// <summary>
 /// App-owned cache maintenance for the player database, HTTP cache, staging/current files and
-/// temporary runtime files (specification 4.5 step 7, 5.3.11, 8.6).
+/// temporary runtime files.
 /// </summary>
 public static class CacheMaintenance
 {

@@ -7,7 +7,7 @@ namespace Signage.Player;
 /// status presenter needs to put a last-failure line under this provider's
 /// own heading. Each entry is self-describing, so the status window labels
 /// itself rather than carrying a parallel token-to-name table that only a
-/// maintainer could update (T10, SRD FR-20).
+/// maintainer could update.
 /// <para>
 /// <see cref="LastFailureMessage"/> is a function and not a captured string
 /// because the value it returns is a <b>snapshot of live state</b>: it is

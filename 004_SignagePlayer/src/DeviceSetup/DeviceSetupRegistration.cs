@@ -21,7 +21,7 @@ namespace Signage.Player.DeviceSetup
         Users,
     }
 
-    /// <summary>The registry value kinds DeviceSetup writes, closed for this packet.</summary>
+    /// <summary>The registry value kinds DeviceSetup writes, a closed set.</summary>
     public enum RegistryValueType
     {
         String,
