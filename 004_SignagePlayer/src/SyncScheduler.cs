@@ -69,17 +69,12 @@ public sealed class SyncScheduler : IAsyncDisposable
         // jitter.
         var digest = System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes("adaptive-solo/sync-jitter/v1:" + deviceThumbprint));
-        var value = BinaryPrimitivesReadUInt32(digest);
+        var value = System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(digest);
         var bound = (uint)SignageLimits.CloudPollInitialJitterMax.TotalMilliseconds;
         // A bound of zero turns jitter off instead of dividing by zero. The +1 makes the bound
         // itself reachable: a 60000 ms bound gives 0 to 60000 ms.
         return TimeSpan.FromMilliseconds(bound == 0 ? 0 : value % (bound + 1));
     }
-    /// <summary>
-    /// This reads the first four digest bytes as a big-endian UInt32, so the jitter comes out the
-    /// same on every platform.
-    /// </summary>
-    private static uint BinaryPrimitivesReadUInt32(ReadOnlySpan<byte> digest) => (uint)(digest[0] << 24 | digest[1] << 16 | digest[2] << 8 | digest[3]);
 
     public IReadOnlyList<SyncRunResult> RecentResults()
     {
