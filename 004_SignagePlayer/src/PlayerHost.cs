@@ -181,17 +181,15 @@ public sealed class PlayerHost : IAsyncDisposable
         var settings = Settings;
         var syncResults = Sync?.RecentResults() ?? Array.Empty<SyncRunResult>();
         var syncFailure = Sync?.LastFailureMessage;
-        var licensing = trial;
         var weatherFetched = _weatherFetchedUtc;
         var weatherNotBefore = _weatherNotBeforeUtc;
         var weatherLocationName = WeatherLocationName;
-        var deviceLocal = device;
         var grace = await _services.Beacon.GetGraceNoteAsync(ct).ConfigureAwait(false);
 
         return DiagnosticsExport.Build(new DiagnosticsInput(
-            appVersion, runtime, os, settings, syncResults, syncFailure, licensing,
+            appVersion, runtime, os, settings, syncResults, syncFailure, trial,
             WeatherCacheState.Evaluate(weatherFetched, _services.Clock, weatherNotBefore),
-            weatherLocationName, deviceLocal, grace));
+            weatherLocationName, device, grace));
     }
 
     public async Task<PlaybackState> BuildStateAsync(CancellationToken ct)

@@ -87,7 +87,7 @@ public sealed class SlideScheduler
 
         // Both sides are compared as nullable Guids, so two states with no revision count as the
         // same revision and the rotation carries on.
-        var replacedRevision = (_pending.Revision?.RevisionId as Guid?) != (_adopted.Revision?.RevisionId as Guid?);
+        var replacedRevision = _pending.Revision?.RevisionId != _adopted.Revision?.RevisionId;
         var plan = BuildPlan(pending);
         // A same-revision rebuild can be shorter than the old plan. The modulo keeps the successor
         // in range: old index 4 on a new plan of 3 becomes (4 + 1) % 3 = 2.

@@ -50,7 +50,7 @@ public static class DeviceSetupPlanBuilder
         List<RegistryValueChange> registry = [];
         // Restore in reverse order of capture, so when a value was recorded more than once the
         // earliest (original) value is written last and wins.
-        registry.AddRange(((IEnumerable<RegistryValueChange>)state.PreviousRegistryValues).Reverse());
+        registry.AddRange(state.PreviousRegistryValues.Reverse());
 
         return new DeviceRevertPlan(
             new SnapshotList<RegistryValueChange>(registry),
