@@ -51,7 +51,7 @@ public sealed record AppPaths(
     public string GazetteerPath => Path.Combine(DataRoot, "geonames", "us_zip_gazetteer.csv");
 
     /// <summary>First-run recovery marker written only by reinstall/uninstall.</summary>
-    public string RecoveryFilePath => Path.Combine(Root, "recovery.aipsreset");
+    public string RecoveryFilePath => Path.Combine(Root, MaintenanceAccess.RecoveryFileName);
 
     /// <summary>
     /// Creates the writable product folders and proves each is actually

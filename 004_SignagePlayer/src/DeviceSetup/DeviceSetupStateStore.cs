@@ -16,7 +16,7 @@ public sealed class DeviceSetupStateStore
     public async Task<DeviceSetupState> LoadAsync(CancellationToken ct)
     {
         // The key must match the one used by SaveAsync and ClearAsync.
-        string? json = await _settings.GetRawAsync("device.setupState", ct).ConfigureAwait(false);
+        string? json = await _settings.GetRawAsync(DeviceSetupState.SettingsKey, ct).ConfigureAwait(false);
         // FromJson receives null when nothing was saved, including after ClearAsync.
         return DeviceSetupState.FromJson(json);
     }
@@ -24,12 +24,12 @@ public sealed class DeviceSetupStateStore
     public Task SaveAsync(DeviceSetupState state, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(state);
-        return _settings.SetRawAsync("device.setupState", state.ToJson(), ct);
+        return _settings.SetRawAsync(DeviceSetupState.SettingsKey, state.ToJson(), ct);
     }
 
     /// <summary>
     /// Writing null is how the record is cleared, so a later load sees no stored state.
     /// </summary>
     public Task ClearAsync(CancellationToken ct)
-        => _settings.SetRawAsync("device.setupState", null, ct);
+        => _settings.SetRawAsync(DeviceSetupState.SettingsKey, null, ct);
 }
