@@ -4,7 +4,7 @@ namespace Signage.Player;
 
 /// <summary>
 /// Pure-value descriptor of what the rotation should present next. The view layer turns each
-/// descriptor into the matching widget; <see cref="MediaRotator"/> stays testable without a UI.
+/// descriptor into the matching widget; <see cref="SlideScheduler"/> stays testable without a UI.
 /// </summary>
 public abstract record SlideDescriptor
 {
