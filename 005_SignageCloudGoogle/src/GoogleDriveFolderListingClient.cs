@@ -45,7 +45,7 @@ public sealed class GoogleDriveFolderListingClient
     //
     // A 200 followed by an undecodable body resolves immediately and is never retried with a
     // different key. `incompleteSearch` or a failing status stops the walk the same way.
-    public async Task<GoogleDriveListing> ListImagesAsync(
+    public async Task<GoogleDriveListing> ListFilesAsync(
         GoogleFolderLocator folder,
         IReadOnlyList<string> candidateKeys,
         CancellationToken ct)

@@ -129,7 +129,7 @@ public sealed class GoogleDriveLinkProvider : ICloudFolderProvider, IDisposable
                 return Incomplete(folder, extraction.FailureReason ?? "Google Drive page format changed (key not found)", requiresSharingFix);
             }
 
-            GoogleDriveListing listing = await _listing.ListImagesAsync(locator, extraction.Keys, ct).ConfigureAwait(false);
+            GoogleDriveListing listing = await _listing.ListFilesAsync(locator, extraction.Keys, ct).ConfigureAwait(false);
             if (!listing.IsComplete)
             {
                 return Incomplete(folder, listing.FailureMessage ?? "Google Drive listing was incomplete");
