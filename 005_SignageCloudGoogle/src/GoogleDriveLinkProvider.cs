@@ -174,7 +174,7 @@ public sealed class GoogleDriveLinkProvider : ICloudFolderProvider, IDisposable
 
         // A remembered key is used without fetching the page again. It stays until a later
         // complete listing replaces it.
-        if (_lastGoodKey is not { } rememberedKey)
+        if (_lastGoodKey is not { } apiKey)
         {
             (PageKeyExtraction extraction, _) = await ScrapeKeysAsync(locator, ct).ConfigureAwait(false);
             if (!extraction.Found)
@@ -185,10 +185,10 @@ public sealed class GoogleDriveLinkProvider : ICloudFolderProvider, IDisposable
 
             // Without a remembered key, the first scraped candidate is used without a listing
             // check. It is not stored, so the next download scrapes the page again.
-            rememberedKey = extraction.Keys[0];
+            apiKey = extraction.Keys[0];
         }
 
-        await _downloader.DownloadAsync(locator, item.ProviderId, rememberedKey, stagingPath, ct).ConfigureAwait(false);
+        await _downloader.DownloadAsync(locator, item.ProviderId, apiKey, stagingPath, ct).ConfigureAwait(false);
     }
 
     public void Dispose() => _ownedClient?.Dispose();
