@@ -14,7 +14,7 @@ public sealed record ActivationEmailDraft(string Subject, string Body);
 
 /// <summary>
 /// A device-originated activation request: canonical JSON signed by the device identity
-/// (ECDSA P-256, mini-plan §5 / §6E, B2B plan §6.1). Every failure mode of untrusted
+/// (ECDSA P-256). Every failure mode of untrusted
 /// paste input is a <c>false</c> return, never an exception or crash.
 /// </summary>
 public static class ActivationRequestCodec
@@ -35,7 +35,7 @@ public static class ActivationRequestCodec
     /// <summary>
     /// The canonical signed payload: all fields except the signature, in this fixed
     /// property order, compact (no whitespace), "trialTokenId" always present even when
-    /// null — the exact bytes from B2B plan §6.1.
+    /// null.
     /// </summary>
     public static byte[] WriteCanonical(ActivationRequestEnvelope envelope)
     {
@@ -165,7 +165,7 @@ public static class ActivationRequestCodec
     }
 
     /// <summary>
-    /// The mailto: draft the UI opens — subject tags the product (B2B plan §6.1).
+    /// The mailto: draft the UI opens — subject tags the product.
     /// </summary>
     public static ActivationEmailDraft CreateEmailDraft(string requestCode, string purchaseEmail, string orderId)
     {
@@ -183,7 +183,7 @@ public static class ActivationRequestCodec
         return new ActivationEmailDraft(EmailSubject, body);
     }
 
-    /// <summary>Renewal mailto: draft (mini-plan §17 step 7) — subject tags the renewal flow.</summary>
+    /// <summary>Renewal mailto: draft — subject tags the renewal flow.</summary>
     public static ActivationEmailDraft CreateRenewalEmailDraft(string requestCode, string purchaseEmail, string orderId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(requestCode);
