@@ -1,3 +1,4 @@
+using Signage.Core.Constants;
 using Signage.Core.Contracts;
 using Signage.Core.Licensing;
 using Signage.Core.Models;
@@ -6,7 +7,7 @@ namespace Signage.Core.Sync;
 
 public sealed class SyncEngine
 {
-    private const long MaxSourceFileBytes = 26214400L;
+    private const long MaxSourceFileBytes = SignageLimits.MaxFileBytes;
     private const long MaxDecodedPixels = 40000000L;
 
     private static readonly string[] RecognizedImageExtensions = { ".jpg", ".jpeg", ".png" };
@@ -144,7 +145,7 @@ public sealed class SyncEngine
 
             foreach (var item in snapshot.Items)
             {
-                // A sibling license file (fixed name) is not a downloadable image.
+                // A sibling license file (fixed extension) is not a downloadable image.
                 // It is handed to the license sink and never promoted or
                 // counted against the image-download outcome below.
                 if (LicenseFileHandler.IsLicenseFileName(item.Name))
@@ -245,7 +246,7 @@ public sealed class SyncEngine
             // The budget is checked against the size the listing reports, before downloading; a
             // negative reported size counts as zero. The sum already includes every published
             // asset, even ones this run will replace or remove.
-            if (publishedBytes + stagedBytes + predicted > 2147483648L)
+            if (publishedBytes + stagedBytes + predicted > SignageLimits.CacheBudgetBytes)
             {
                 budgetMessage =
                     $"Local cache budget of 2147483648 bytes would be exceeded by '{item.Name}'. " +
@@ -315,7 +316,7 @@ public sealed class SyncEngine
                 ct).ConfigureAwait(false);
         }
 
-        // Preserve entries for assets a failed folder might contain (staleness rule).
+        // Preserve entries for assets a failed folder might contain.
         if (failedFolders > 0)
         {
             var included = entries.Select(e => e.AssetId).ToHashSet();
@@ -486,7 +487,7 @@ public sealed class SyncEngine
         {
             return true;
         }
-        return !string.IsNullOrEmpty(item.MimeType) && RecognizedImageMimeTypes.Contains(item.MimeType!);
+        return !string.IsNullOrEmpty(item.MimeType) && RecognizedImageMimeTypes.Contains(item.MimeType);
     }
 
     private static string UnrecognizedReportKey(CloudFolderRef folder, RemoteMediaItem item)
