@@ -19,7 +19,7 @@ public sealed class FileSystemStagingArea : IStagingArea
     private readonly string _stagingDirectory;
     private readonly string _assetDirectory;
 
-    /// <param name="rootPath">資料庫檔案所在目錄（絕對路徑）。</param>
+    /// <param name="rootPath">快取根目錄（絕對路徑）。</param>
     public FileSystemStagingArea(string rootPath)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(rootPath);
@@ -118,10 +118,10 @@ public sealed class FileSystemStagingArea : IStagingArea
     {
         // Only ASCII letters, digits, '-' and '.' survive, so path separators cannot reach the
         // combined path.
-        var sb = new string(value.Select(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' ? c : '_').ToArray());
+        var safe = new string(value.Select(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' ? c : '_').ToArray());
         var hash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)))[..8];
         // Truncation to 40 characters keeps names bounded, e.g. a 100-character id becomes 40
         // characters plus "-" and 8 hex digits.
-        return (sb.Length <= 40 ? sb : sb[..40]) + "-" + hash;
+        return (safe.Length <= 40 ? safe : safe[..40]) + "-" + hash;
     }
 }
