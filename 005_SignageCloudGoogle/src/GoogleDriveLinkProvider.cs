@@ -92,7 +92,7 @@ public sealed class GoogleDriveLinkProvider : ICloudFolderProvider, IDisposable
             ResolvedUri: rawUrl,
             StableFolderId: locator.FolderId,
             ResourceKey: locator.ResourceKey,
-            CriticalAccess: FolderAccessDescription.AnyoneWithLink,
+            Access: FolderAccessDescription.AnyoneWithLink,
             MaskedDisplay: "Google Drive folder");
 
         return Task.FromResult<CloudFolderRef?>(folder);

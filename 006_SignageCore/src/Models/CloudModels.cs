@@ -45,14 +45,14 @@ public sealed record RemoteMediaItem(
 /// <param name="ResolvedUri">The link as resolved.</param>
 /// <param name="StableFolderId">The provider's stable id for the folder.</param>
 /// <param name="ResourceKey">The extra key some shared links need, when there is one.</param>
-/// <param name="CriticalAccess">How the folder is exposed.</param>
+/// <param name="Access">How the folder is exposed.</param>
 /// <param name="MaskedDisplay">A display form that hides the link's secret parts.</param>
 public sealed record CloudFolderRef(
     CloudProviderKind Provider,
     string ResolvedUri,
     string StableFolderId,
     string? ResourceKey,
-    FolderAccessDescription CriticalAccess,
+    FolderAccessDescription Access,
     string MaskedDisplay);
 
 /// <summary>One listing of a folder.</summary>
