@@ -5,7 +5,7 @@ namespace Signage.Storage.Sqlite;
 /// <summary>
 /// DDL constants for the Sqlite database, one per schema version. This
 /// class is intentionally a flat list of plain SQL strings so they
-/// can be unit-tested or diffed against the schema spec directly.
+/// can be unit-tested or diffed directly.
 /// </summary>
 internal static class SignageSchema
 {
