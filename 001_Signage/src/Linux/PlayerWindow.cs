@@ -45,7 +45,7 @@ public partial class PlayerWindow : Window
     private readonly CancellationTokenSource _cts = new();
 
     // The gesture that opens the maintenance window.
-    private readonly KeyGesture _maintenanceGesture = KeyGesture.Parse("Ctrl+Alt+S");
+    private readonly KeyGesture _maintenanceGesture = KeyGesture.Parse(MaintenanceAccess.HotkeyGesture);
 
     // The two layers the window fades between, found in the .axaml
     // (FindControl in the constructor).
@@ -336,7 +336,7 @@ public partial class PlayerWindow : Window
                 image.IsVisible = image.Source is not null;
                 // A picture that can't be loaded shows the fallback view in place of an empty
                 // image.
-                view.Content = image.Source is null ? BuildFallback("no usable media") : null;
+                view.Content = image.Source is null ? BuildFallback(SlideScheduler.NoUsableMediaReason) : null;
                 break;
 
             case SlideDescriptor.Seed seed:
@@ -347,7 +347,7 @@ public partial class PlayerWindow : Window
                 image.Source = TakePreloaded(seedPath)
                     ?? AvaloniaSlideImageLoader.TryLoad(seedPath);
                 image.IsVisible = image.Source is not null;
-                view.Content = image.Source is null ? BuildFallback("no usable media") : null;
+                view.Content = image.Source is null ? BuildFallback(SlideScheduler.NoUsableMediaReason) : null;
                 break;
 
             case SlideDescriptor.Weather weather:
@@ -380,7 +380,7 @@ public partial class PlayerWindow : Window
                 image.IsVisible = false;
                 // Covers Fallback and any descriptor not matched above. Without a reason, the
                 // generic text is shown.
-                view.Content = BuildFallback((slide as SlideDescriptor.Fallback)?.Reason ?? "no usable media");
+                view.Content = BuildFallback((slide as SlideDescriptor.Fallback)?.Reason ?? SlideScheduler.NoUsableMediaReason);
                 break;
         }
     }

@@ -151,8 +151,8 @@ public partial class SetupWindow : Window
             1 => ("Your folder", "Paste the link to the Google Drive or pCloud folder holding your images."),
             2 => ("Display", "Which screen, how long each image stays, and how it fits."),
             3 => ("Weather", "Optional five-day forecast slide from the National Weather Service."),
-            4 => ("Maintenance PIN", "Protects the settings behind Ctrl+Alt+S."),
-            5 => ("Dedicated screen", "Start at sign-in, and how to lock this PC to the player."),
+            PinStepIndex => ("Maintenance PIN", "Protects the settings behind Ctrl+Alt+S."),
+            DedicatedStepIndex => ("Dedicated screen", "Start at sign-in, and how to lock this PC to the player."),
             _ => ("You're set", "Setup is saved and the screen is playing."),
         };
         // Back stays enabled only through the dedicated step. Settings are saved there, so the
