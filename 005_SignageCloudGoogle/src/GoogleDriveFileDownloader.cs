@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Text.RegularExpressions;
+using Signage.Core.Constants;
 
 namespace Signage.Cloud.Google;
 
@@ -126,7 +127,7 @@ public sealed partial class GoogleDriveFileDownloader
             Directory.CreateDirectory(directory);
         }
 
-        const long cap = 26_214_400;
+        const long cap = SignageLimits.MaxFileBytes;
         if (response.Content.Headers.ContentLength is > cap)
         {
             throw new GoogleDriveTransportException($"Google Drive offered {response.Content.Headers.ContentLength} bytes, over the {cap} byte per-file limit");
