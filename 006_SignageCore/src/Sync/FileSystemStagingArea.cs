@@ -6,10 +6,10 @@ using Signage.Core.Models;
 namespace Signage.Core.Sync;
 
 /// <summary>
-/// 本機檔案系統暫存區。
-/// 在 `rootPath` 下維護 `staging/` 子目錄存放暫存檔與升階中的 Canonical Asset，
-/// `assets/`（兄弟目錄）存放升階後的 Canonical Asset。
-/// 路徑必須為絕對路徑（呼叫端負責）。
+/// The local file-system staging area.
+/// Under `rootPath` it keeps a `staging/` folder for temporary files and Canonical Assets being
+/// promoted, and `assets/` (its sibling) for promoted Canonical Assets.
+/// Paths must be absolute (the caller's duty).
 /// </summary>
 public sealed class FileSystemStagingArea : IStagingArea
 {
@@ -19,7 +19,7 @@ public sealed class FileSystemStagingArea : IStagingArea
     private readonly string _stagingDirectory;
     private readonly string _assetDirectory;
 
-    /// <param name="rootPath">快取根目錄（絕對路徑）。</param>
+    /// <param name="rootPath">The cache root folder (absolute path).</param>
     public FileSystemStagingArea(string rootPath)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(rootPath);
@@ -29,16 +29,16 @@ public sealed class FileSystemStagingArea : IStagingArea
         Directory.CreateDirectory(_assetDirectory);
     }
 
-    /// <summary>暫存檔目錄（絕對路徑）。</summary>
+    /// <summary>The staging folder (absolute path).</summary>
     public string StagingDirectory => _stagingDirectory;
 
-    /// <summary>Canonical Asset 目錄（絕對路徑）。</summary>
+    /// <summary>The Canonical Asset folder (absolute path).</summary>
     public string AssetDirectory => _assetDirectory;
 
     public Task<IReadOnlyList<string>> ListOrphansAsync(CancellationToken ct)
     {
         ct.ThrowIfCancellationRequested();
-        // 任何狀態下，Staging 目錄內的每個檔案都是待清理的孤兒。
+        // In any state, every file in the staging folder is an orphan waiting to be cleaned up.
         return Task.FromResult<IReadOnlyList<string>>(Directory.GetFiles(_stagingDirectory));
     }
 
@@ -68,7 +68,7 @@ public sealed class FileSystemStagingArea : IStagingArea
         var tempPath = Path.Combine(_stagingDirectory, baseName + TempSuffix);
         var stagedPath = Path.Combine(_stagingDirectory, baseName + StagedSuffix);
 
-        // 重新分配前，先刪除可能殘留的暫存／升階變體檔。
+        // Before allocating again, any temporary or staged variant left behind is deleted.
         File.Delete(tempPath);
         File.Delete(stagedPath);
 
@@ -112,8 +112,9 @@ public sealed class FileSystemStagingArea : IStagingArea
         return Task.CompletedTask;
     }
 
-    // 將識別碼做檔名安全化：非字母數字（保留 '-' '.'）替換為 '_'，並以 SHA256 前 8 碼避免碰撞。
-    // 確保來自第三方的惡意識別碼（"../../evil"）不會逃脫 staging 目錄。
+    // Makes an id safe as a file name: anything but letters and digits ('-' and '.' kept) becomes
+    // '_', and the first 8 hex digits of its SHA-256 avoid collisions, so a hostile third-party id
+    // ("../../evil") cannot escape the staging folder.
     private static string Sanitize(string value)
     {
         // Only ASCII letters, digits, '-' and '.' survive, so path separators cannot reach the

@@ -1,13 +1,14 @@
 namespace Signage.Core.Sync;
 
 /// <summary>
-/// Finder-like 自然排序比較器（不分大小寫，數值段按數值排序）。
-/// 直接使用 string.Compare 會因 ICU/glibc 處理方式不同造成跨平台不一致，
-/// 因此改為自訂比較器確保 Windows、macOS 與 Linux 排序結果完全一致。
-/// 規則：
-/// 1. 逐字元比較，字母一律不分大小寫。
-/// 2. 連續數字段（digit run）視為單一數值進行比較（去除前導零後按長度，再逐段字典序）。
-/// 3. 其餘皆相同時退回 ordinal 排序以保證結果穩定。
+/// A Finder-like natural-order comparer (case-insensitive, digit runs compared by value).
+/// string.Compare alone differs between platforms, as ICU and glibc handle it differently,
+/// so this comparer gives exactly the same order on Windows, macOS and Linux.
+/// Rules:
+/// 1. Characters are compared one by one, letters always case-insensitively.
+/// 2. A digit run is compared as one number (by length once leading zeros are dropped, then
+///    digit by digit).
+/// 3. When all else is equal, ordinal order decides, so the result is stable.
 /// </summary>
 public sealed class NaturalFileNameComparer : IComparer<string?>
 {
@@ -20,7 +21,7 @@ public sealed class NaturalFileNameComparer : IComparer<string?>
             return 0;
         }
 
-        // null 視為最小值。
+        // null counts as the smallest value.
         if (x is null)
         {
             return -1;
@@ -40,7 +41,7 @@ public sealed class NaturalFileNameComparer : IComparer<string?>
 
             if (char.IsAsciiDigit(cx) && char.IsAsciiDigit(cy))
             {
-                // 取出連續數字段區間 [startX, endX) 和 [startY, endY)。
+                // Takes the digit runs [startX, endX) and [startY, endY).
                 var startX = ix;
                 while (ix < x.Length && char.IsAsciiDigit(x[ix]))
                 {
@@ -53,11 +54,12 @@ public sealed class NaturalFileNameComparer : IComparer<string?>
                     iy++;
                 }
 
-                // 去除前導零後按長度、再逐字典序比較，確保 "10" 必然大於 "9"。
+                // Compared by length once leading zeros are dropped, then digit by digit, so "10" is
+                // always greater than "9".
                 var numX = x.AsSpan(startX, ix - startX).TrimStart('0');
                 var numY = y.AsSpan(startY, iy - startY).TrimStart('0');
 
-                // 兩段去除前導零後長度不同即可直接判定大小。
+                // Runs of different length without their leading zeros are decided by length alone.
                 if (numX.Length != numY.Length)
                 {
                     // "010" and "9" trim to "10" and "9"; the longer run is the larger number.
@@ -72,7 +74,7 @@ public sealed class NaturalFileNameComparer : IComparer<string?>
 
                 // Equal values with different leading zeros, such as "07" and "7", fall through as
                 // equal here and are separated only by the final ordinal tie-break.
-                continue; // 數字段結束，繼續比較後續文字。
+                continue; // The digit run is done; the text after it is compared next.
             }
 
             // ToUpperInvariant keeps letter case out of the order independently of the current
@@ -87,7 +89,7 @@ public sealed class NaturalFileNameComparer : IComparer<string?>
             iy++;
         }
 
-        // 前綴範圍相同：較長者排在後面。
+        // Equal up to the shorter one's end: the longer one sorts after.
         if (ix < x.Length)
         {
             return 1;
@@ -98,7 +100,7 @@ public sealed class NaturalFileNameComparer : IComparer<string?>
             return -1;
         }
 
-        // 整體相同但大小寫不同時（如 "A" vs "a"）退回 ordinal 排序，確保結果穩定。
+        // Equal but for case (such as "A" and "a"): ordinal order decides, so the result is stable.
         return string.Compare(x, y, StringComparison.Ordinal);
     }
 }
