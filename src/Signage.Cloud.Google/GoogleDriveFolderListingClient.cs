@@ -60,7 +60,7 @@ public sealed class GoogleDriveFolderListingClient
             return new GoogleDriveListing(
                 [],
                 IsComplete: false,
-                FailureMessage: "Google Drive page format changed (key not found)",
+                FailureMessage: GoogleDrivePageKeyExtractor.KeyNotFoundMessage,
                 WorkingKey: null);
         }
 

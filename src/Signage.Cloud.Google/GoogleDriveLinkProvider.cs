@@ -126,7 +126,7 @@ public sealed class GoogleDriveLinkProvider : ICloudFolderProvider, IDisposable
             // still asks for a sharing change.
             if (!extraction.Found)
             {
-                return Incomplete(folder, extraction.FailureReason ?? "Google Drive page format changed (key not found)", requiresSharingFix);
+                return Incomplete(folder, extraction.FailureReason ?? GoogleDrivePageKeyExtractor.KeyNotFoundMessage, requiresSharingFix);
             }
 
             GoogleDriveListing listing = await _listing.ListFilesAsync(locator, extraction.Keys, ct).ConfigureAwait(false);
@@ -180,7 +180,7 @@ public sealed class GoogleDriveLinkProvider : ICloudFolderProvider, IDisposable
             if (!extraction.Found)
             {
                 // Unlike listing, a missing key here throws instead of returning a reason.
-                throw new GoogleDriveTransportException(extraction.FailureReason ?? "Google Drive page format changed (key not found)");
+                throw new GoogleDriveTransportException(extraction.FailureReason ?? GoogleDrivePageKeyExtractor.KeyNotFoundMessage);
             }
 
             // Without a remembered key, the first scraped candidate is used without a listing
